@@ -20,68 +20,6 @@ using System.Diagnostics;
 
 public partial class Studio : Form {
  /// <summary>
- /// Palette used as defaults elsewhere: Label falls back to ink, Button uses surface, and pages
- /// paint with bg.
- /// </summary>
- Color bg=Color.FromArgb(240,248,239), surface=Color.White, purple=Color.FromArgb(35,112,100), mint=Color.FromArgb(17,99,55), red=Color.FromArgb(176,24,37), ink=Color.FromArgb(23,43,54), muted=Color.FromArgb(53,70,81);
- string dataDir;
- Lesson[] lessons;
- Lesson current;
- /// <summary>
- /// index is the lesson's position in courses[mode]. attempts and mistakes add up the characters
- /// added and removed across one attempt, and Start resets them to zero.
- /// </summary>
- int index=0, attempts=0, mistakes=0, weak=0;
- /// <summary>
- /// loading is raised while Input rewrites entry.Text itself, so a re-entrant call returns at its
- /// first check.
- /// </summary>
- bool loading, done=false, testing=false, speedTesting=false, reviewing=false;
- System.Collections.Generic.Dictionary<string,Result> results=new System.Collections.Generic.Dictionary<string,Result>();
- JavaScriptSerializer json=new JavaScriptSerializer();
- /// <summary>
- /// Keyed by "english" and "unicode", the two values mode takes. LegacyAllLibrary reads lessons
- /// 0–599 from each course, so both need at least 600 entries.
- /// </summary>
- System.Collections.Generic.Dictionary<string,Lesson[]> courses;
- string mode="english";
- float lessonFont=32f;
- Panel header;
- FlowLayoutPanel navigation;
- Panel content;
- Label time,wpm,acc,accent,precision,problem,attention,recoveryStatus,motivation,best,recoveryBadge;
- TextBox entry;
- FocusPassage passage;
- Keyboard keyboard;
- ProgressBar progress;
- /// <summary>
- /// watch starts on the first non-empty input and stops at completion, so time before the first key
- /// is never counted.
- /// </summary>
- Stopwatch watch=new Stopwatch();
- System.Windows.Forms.Timer timer=new System.Windows.Forms.Timer();
- /// <summary>
- /// The streams are held so they can be disposed after the players built on them.
- /// </summary>
- Stream clickStream, errorStream;
- PolyphonicWave click, error;
- string recoveryNotice="";
- int testSeconds=0;
- string previous="";
- System.Collections.Generic.Dictionary<char,int> weakKeys=new System.Collections.Generic.Dictionary<char,int>();
- string settingsSection="language";
- bool settingsVisible=false;
- int dailyStage=-1;
- string catalogQuery="";
- string catalogStatus="all";
- System.Collections.Generic.Dictionary<string,NativeKeyCounts> nativeKeySamples=new System.Collections.Generic.Dictionary<string,NativeKeyCounts>();
- System.Collections.Generic.Dictionary<string,int> nativeWeakClusters=new System.Collections.Generic.Dictionary<string,int>();
- string cloudStatus="";
- System.Threading.CancellationTokenSource cloudLifetime=new System.Threading.CancellationTokenSource();
- Result previousBest=null;
- Result completedAttempt=null;
- SpeedMetrics completedMetrics=null;
- /// <summary>
  /// testMode skips loading settings, cloud setup, saving on close and the system theme hook, and it
  /// writes to a throwaway data folder.
  /// </summary>

@@ -32,7 +32,7 @@ public partial class Studio : Form {
     internal static string UserDataDirectory { get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), IsPublicRelease ? "TypovelleFree" : "TypeMasterBD", "Data"); } }
     const string FocusedDrillId = "focused-drill";
     const string PrivatePracticeId = "custom-text";
-    Result previousBest; Color bg, surface, purple, mint, red, ink, muted;
+    Result previousBest; Color bg=Color.FromArgb(240,248,239), surface=Color.White, purple=Color.FromArgb(35,112,100), mint=Color.FromArgb(17,99,55), red=Color.FromArgb(176,24,37), ink=Color.FromArgb(23,43,54), muted=Color.FromArgb(53,70,81);
     Dictionary<string, Lesson[]> courses;
     Dictionary<string, Result> results;
     JavaScriptSerializer json = new JavaScriptSerializer();
@@ -47,7 +47,7 @@ public partial class Studio : Form {
     Label speed; Label accuracy; Label errors; Label time; Label feedback; Label keyHint;
     LessonProgress progress = new LessonProgress();
     Keyboard keyboard;
-    Stopwatch watch;
+    Stopwatch watch = new Stopwatch();
     /// <summary>
     /// A Windows Forms timer raises Tick on the UI thread, once per second here.
     /// </summary>
@@ -63,8 +63,8 @@ public partial class Studio : Form {
     MemoryStream clickStream;
     MemoryStream errorStream;
     bool settingsVisible;
-    string settingsSection = "appearance";
-    int dailyStage;
+    string settingsSection = "language";
+    int dailyStage = -1;
     int dailyLesson;
     int testSeconds;
     bool speedTesting;
@@ -95,11 +95,11 @@ public partial class Studio : Form {
     string assessmentBaseLessonId = "";
     NativeCloudSync cloud;
     string cloudRoot;
-    string cloudStatus = "Saved on this PC.";
+    string cloudStatus = "";
     int cloudEpoch;
     bool cloudBusy;
     Timer cloudTimer;
-    CancellationTokenSource cloudLifetime;
+    CancellationTokenSource cloudLifetime = new CancellationTokenSource();
     CancellationTokenSource cloudLogin;
 
     /// <summary>
