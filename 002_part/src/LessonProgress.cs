@@ -33,3 +33,6 @@ internal class LessonProgress : Control
             e.Graphics.FillRectangle(fill, 0, 0, Width * (float)value / maximum, Height);
     }
 }
+
+/// <summary>The progress bar of the focused lesson view.</summary>
+internal class FocusProgress : LessonProgress {}

@@ -33,11 +33,11 @@ public partial class Studio : Form {
     }
 
     /// <summary>
-    /// Counts the typed text's code points, never below 1, passes that count as the last argument
-    /// and keeps only the wpm field.
+    /// Counts the typed text's code points, never below 1, passes that count as the attempts with no
+    /// mistakes and keeps only the wpm field.
     /// </summary>
     public static int CalculateWpm(string typed, string target, double seconds) {
-        return TypingAssessment.Metrics(typed, target, seconds, Math.Max(1, TypingAssessment.CodePoints(typed).Length)).wpm;
+        return TypingAssessment.Metrics(typed, target, seconds, Math.Max(1, TypingAssessment.CodePoints(typed).Length), 0).wpm;
     }
     /// <summary>
     /// Wpm and Acc each call Assessment again, so one UpdateMetrics tick computes the assessment
