@@ -41,17 +41,20 @@ public partial class Studio : Form {
         body.Tag = filter;
         int pages = Math.Max(1, (matches.Count + CatalogPageSize - 1) / CatalogPageSize); catalogPage = Math.Max(0, Math.Min(pages - 1, catalogPage));
         if (matches.Count == 0) body.Controls.Add(Label(LX("এই খোঁজে বা বাছাইয়ে কোনো লেসন নেই।", "No lesson matches this search or filter."), 12, muted));
-        var tiles = new FlowLayoutPanel { Width = width, AutoSize = true, MaximumSize = new Size(width, 0), WrapContents = true };
+        var tiles = new FlowLayoutPanel { Width = width, WrapContents = true };
         foreach (var x in matches.Skip(catalogPage * CatalogPageSize).Take(CatalogPageSize)) {
             string language = x.language; int index = x.i; Result result; bool done = results.TryGetValue(x.lesson.id, out result) && result != null;
             var tile = new CourseTile(x.lesson.number, x.lesson.title, all ? (language == "unicode" ? "বাংলা" : "English") : "", done, done ? result.stars : 0, () => { mode = language; Start(index); }) { Tag = language + "-" + x.lesson.number };
             if (all) tile.AccessibleName = (language == "unicode" ? "বাংলা" : "English") + " লেসন " + x.lesson.number + " · " + x.lesson.title;
             tiles.Controls.Add(tile);
         }
-        body.Controls.Add(tiles);
+        // Tiles are 128 px wide with their margins and zig-zag by 10 px, so each line takes the tile
+        // height plus 14.
+        int columns = Math.Max(1, width / 128);
+        if (tiles.Controls.Count > 0) { tiles.Height = (tiles.Controls.Count + columns - 1) / columns * (tiles.Controls[0].Height + 14); body.Controls.Add(tiles); }
         if (pages > 1) {
             var pager = new FlowLayoutPanel { Width = width, Height = 48, WrapContents = false };
-            Action<int> turn = step => { catalogPage += step; RenderCatalogContent(body, width, all); content.ScrollControlIntoView(body); };
+            Action<int> turn = step => { catalogPage += step; RenderCatalogContent(body, width, all); content.AutoScrollPosition = new Point(0, content.PointToClient(body.PointToScreen(Point.Empty)).Y - content.AutoScrollPosition.Y); };
             var previousPage = Button(LX("← আগের পাতা", "← Previous page"), () => turn(-1), 170); previousPage.Name = "catalog-previous"; previousPage.Enabled = catalogPage > 0; pager.Controls.Add(previousPage);
             pager.Controls.Add(Label(LX("পাতা ", "Page ") + (catalogPage + 1) + " / " + pages + " · " + matches.Count + LX(" লেসন", " lessons"), 12, muted));
             var nextPage = Button(LX("পরের পাতা →", "Next page →"), () => turn(1), 170); nextPage.Name = "catalog-next"; nextPage.Enabled = catalogPage < pages - 1; pager.Controls.Add(nextPage);
