@@ -2,7 +2,8 @@
  * Plays one in-memory WAV clip on a small pool of voices, so rapid keystroke clicks overlap
  * instead of waiting for each other. Each voice is a SoundPlayer over its own copy of the bytes
  * and counts as busy until the clip length has passed; Play takes a free voice, or drops the
- * call when none is free. The caller owns Stream and disposes it after the player.
+ * call when none is free. The caller owns Stream and disposes it after the player. Under Mono the
+ * voices sound together; on Windows SoundPlayer has one sound per process, so a cue cuts the last.
  */
 using System;
 using System.IO;
