@@ -26,7 +26,7 @@ using System.Web.Script.Serialization;
 /// network phase at a time.
 /// </summary>
 public sealed class NativeCloudSync : IDisposable {
-    public const string Origin = "https://sync.example";
+    public static readonly string Origin = Environment.GetEnvironmentVariable("TYPOVELLE_CLOUD_ORIGIN") ?? "https://sync.example";
     /// <summary>
     /// Receives the HTTP method, a path under /api/desktop/, the bearer token (null during
     /// sign-in), the JSON body or null, and a cancellation token.
