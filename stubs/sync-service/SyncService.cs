@@ -1,6 +1,6 @@
 // Stand-in for the online progress service: the desktop sign-in, sync, logout and assessment endpoints NativeCloudSync calls, over HTTPS on 127.0.0.1.
 /*
- * Usage: mono SyncService.exe <origin, e.g. https://127.0.0.1:8443> <server.pfx> <pfx password> (start.sh makes the
+ * Usage: mono SyncService.exe <origin, e.g. https://localhost:8443> <server.pfx> <pfx password> (start.sh makes the
  * certificate and runs this). Accounts, tokens and pending sign-ins live in memory. Opening the sign-in page
  * approves the request for one fixed stand-in account; there is no identity provider. Scoring, merging and checks
  * are the app's own (TypingAssessment, ProgressStore.Merge, NativeCloudSync.NormalizeResults, PracticeStore.Validate,
