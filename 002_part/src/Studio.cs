@@ -42,7 +42,7 @@ public partial class Studio : Form {
     Panel header;
     FlowLayoutPanel navigation;
     float lessonFont;
-    RichTextBox passage;
+    FocusPassage passage;
     GameInput entry;
     Label speed; Label accuracy; Label errors; Label time; Label feedback; Label keyHint;
     LessonProgress progress = new LessonProgress();
