@@ -146,9 +146,10 @@ public partial class Studio : Form {
 		focusStats.Controls.AddRange(new Control[] { speed, accuracy, errors, time, feedback });
 
 		// The box is white on white with a 1-point font and no shortcuts, so it only collects
-		// keystrokes. MaxLength allows 30 characters past the passage, so a 9-character passage
+		// keystrokes. It does not wrap: Mono never finishes wrapping a second word into one pixel.
+		// MaxLength allows 30 characters past the passage, so a 9-character passage
 		// accepts 39.
-		entry = new GameInput { BanglaMode = mode == "unicode", Dock = DockStyle.None, Multiline = true, AutoSize = false, MinimumSize = Size.Empty, Font = new Font("Nirmala UI", 1), BackColor = Color.White, ForeColor = Color.White, BorderStyle = BorderStyle.None, ScrollBars = ScrollBars.None, ShortcutsEnabled = false, MaxLength = current.text.Length + 30 };
+		entry = new GameInput { BanglaMode = mode == "unicode", Dock = DockStyle.None, Multiline = true, AutoSize = false, MinimumSize = Size.Empty, Font = new Font("Nirmala UI", 1), BackColor = Color.White, ForeColor = Color.White, BorderStyle = BorderStyle.None, ScrollBars = ScrollBars.None, WordWrap = false, ShortcutsEnabled = false, MaxLength = current.text.Length + 30 };
 		entry.KeyDown += delegate(object s, KeyEventArgs e) {
 			TrackNativePracticeKey(e);
 			// Modifier keys neither click nor count. The counter only grows while it is non-null,
