@@ -62,7 +62,7 @@ class FocusPassage : RichTextBox {
             foreach (Cell c in FeedbackCells(Text, typed).Where(c => c.Attempted)) {
                 Rectangle b = CellBounds(c); Color fill = FillAt(c.Start);
                 if (b.Bottom < 0 || b.Top > ClientSize.Height) continue;
-                if (fill != BackColor) using (Brush brush = new SolidBrush(Color.FromArgb(120, fill))) g.FillRectangle(brush, b);
+                if (fill != BackColor) using (Brush brush = new SolidBrush(Color.FromArgb(96, fill))) g.FillRectangle(brush, b);
                 if (marks && !c.Correct) g.DrawLine(dash, b.Left, b.Bottom + 1, b.Right, b.Bottom + 1);
             }
         Rectangle under = UnderlineBounds();

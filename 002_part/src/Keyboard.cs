@@ -20,7 +20,7 @@ static class FocusHands {
 
 class Keyboard : Control {
     static readonly string Face = FocusPalette.TextFont("unicode", 24).Name;
-    static readonly Keys[] Home = { Keys.A, Keys.S, Keys.D, Keys.F, Keys.Space, Keys.Space, Keys.J, Keys.K, Keys.L, Keys.OemSemicolon };
+    static readonly Keys[] Home = { Keys.A, Keys.S, Keys.D, Keys.F, Keys.None, Keys.None, Keys.J, Keys.K, Keys.L, Keys.OemSemicolon };
     char next; bool prefix, wrong, shifted, showKeys = true, showHands = true, unicode; Keys pressed; int pulse;
     readonly Timer motion = new Timer { Interval = 150 };
     public Keyboard() {
@@ -52,7 +52,7 @@ class Keyboard : Control {
         var chord = next == '\0' ? null : BengaliKeys.Chord(next, unicode, prefix);
         int finger = chord == null ? -1 : FocusHands.Finger(chord.Item1);
         Keys shiftKey = chord == null || !chord.Item2.StartsWith("Shift") ? Keys.None : finger < 5 ? Keys.RShiftKey : Keys.ShiftKey;
-        Rectangle target = Rectangle.Empty; var centres = new float[10]; Rectangle space = Rectangle.Empty;
+        Rectangle target = Rectangle.Empty; var centres = new float[10];
         using (Font big = new Font(Face, Math.Max(6, row * .34f)), small = new Font(Face, Math.Max(5, row * .2f)))
         using (Brush ink = new SolidBrush(FocusPalette.KeyInk), minor = new SolidBrush(FocusPalette.MinorInk))
             for (int r = 0; r < BengaliKeys.Rows.Count; r++) {
@@ -62,7 +62,6 @@ class Keyboard : Control {
                     x += cap.Units * unit;
                     if (chord != null && cap.Code == chord.Item1) target = key;
                     for (int f = 0; f < 10; f++) if (Home[f] == cap.Code) centres[f] = key.Left + key.Width / 2f;
-                    if (cap.Code == Keys.Space) space = key;
                     if (!showKeys) continue;
                     bool guide = chord != null && (cap.Code == chord.Item1 || cap.Code == shiftKey), down = cap.Code == pressed || shifted && (cap.Code == Keys.ShiftKey || cap.Code == Keys.RShiftKey);
                     Color fill = down ? (wrong ? FocusPalette.Error : Color.FromArgb(226, 232, 240)) : guide ? Color.FromArgb(219, 234, 254) : Color.FromArgb(248, 250, 252);
@@ -75,7 +74,7 @@ class Keyboard : Control {
                     if (cap.Printable && other != main && other.Trim().Length > 0) g.DrawString(BengaliKeys.Legend(other), small, minor, key.Right - row * .36f, key.Bottom - row * .38f);
                 }
             }
-        centres[4] = space.Left + space.Width * .3f; centres[5] = space.Left + space.Width * .7f;
+        centres[4] = centres[3] + unit; centres[5] = centres[6] - unit;
         GuideFinger = finger; GuideTarget = target;
         if (showHands) PaintHands(g, new Rectangle(0, showKeys ? Height - handHeight - 4 : (Height - handHeight) / 2, Width, handHeight), centres, unit * .6f, finger, target);
         if (!target.IsEmpty && showKeys) using (Pen ring = new Pen(Color.FromArgb(140, 37, 99, 235), 2)) g.DrawRectangle(ring, Rectangle.Inflate(target, 3 + pulse * 2, 3 + pulse * 2));
@@ -88,7 +87,7 @@ class Keyboard : Control {
         using (Pen outline = new Pen(FocusPalette.HandOutline, 2))
         using (Brush lit = new SolidBrush(Color.FromArgb(150, 37, 99, 235)), skin = new SolidBrush(Color.FromArgb(246, 240, 232))) {
             for (int hand = 0; hand < 2; hand++) {
-                float from = centres[hand * 5 + (hand == 0 ? 0 : 1)] - width, to = centres[hand * 5 + (hand == 0 ? 3 : 4)] + width;
+                float from = centres[hand * 5] - width, to = centres[hand * 5 + 4] + width;
                 RectangleF palm = new RectangleF(from, palmTop - 6, to - from, area.Bottom - palmTop + 4);
                 g.FillEllipse(skin, palm); g.DrawEllipse(outline, palm);
             }

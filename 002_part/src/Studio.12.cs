@@ -227,8 +227,14 @@ public partial class Studio : Form {
 		NumericUpDown number = new NumericUpDown { Name = "lesson-jump", Minimum = 1, Maximum = courses[mode].Length, Value = index + 1, Width = 85, Font = new Font("Segoe UI", 12) };
 		host.Controls.Add(number);
 		// The 1-based choice is turned into an index, so lesson 5 opens index 4. The menu closes
-		// before navigating rebuilds the view.
-		Button go = Button("যাও", delegate { int target = (int)number.Value - 1; focusMenu.Close(); NavigateLesson(target); }, 90);
+		// before navigating rebuilds the view. Mono keeps a menu closed from code as the target of
+		// every key, and the first key after the rebuild disposed it would crash, so that is let go.
+		Button go = Button("যাও", delegate {
+			int target = (int)number.Value - 1; focusMenu.Close();
+			var capture = typeof(Application).GetProperty("KeyboardCapture", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
+			if (capture != null && capture.GetValue(null, null) == focusMenu) capture.SetValue(null, null, null);
+			NavigateLesson(target);
+		}, 90);
 		go.Height = 32;
 		host.Controls.Add(go);
 		focusMenu.Items.Add(new ToolStripControlHost(host) { AutoSize = false, Width = 245, Height = 50 });
