@@ -20,10 +20,13 @@ static class ReadingViewport {
         panel.Resize += place; passage.FontChanged += place; place(panel, EventArgs.Empty);
         return panel;
     }
+    /// <summary>Once typing leaves the first two visible lines, its line becomes the top one: scrolling to the end and back up puts it there.</summary>
     public static void Follow(RichTextBox passage, int index) {
         if (!passage.IsHandleCreated) return;
-        passage.Select(Math.Max(0, Math.Min(index, passage.TextLength)), 0);
-        passage.ScrollToCaret();
+        int line = passage.GetLineFromCharIndex(Math.Max(0, Math.Min(index, passage.TextLength))), top = TopLine(passage);
+        if (line >= top && line < top + 2) return;
+        passage.Select(passage.TextLength, 0); passage.ScrollToCaret();
+        passage.Select(passage.GetFirstCharIndexFromLine(line), 0); passage.ScrollToCaret();
     }
     public static int TopLine(RichTextBox passage) { return passage.GetLineFromCharIndex(passage.GetCharIndexFromPosition(new Point(1, 1))); }
     /// <summary>Draws the visible clusters with their own colours and fills at the passage's place in window coordinates, as SaveSelectionPreview maps them.</summary>
