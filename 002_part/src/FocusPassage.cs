@@ -19,6 +19,7 @@ class FocusPassage : RichTextBox {
     string typed = "", model = "";
     Color[] fills = new Color[0];
     bool marks, formatting;
+    int spacing = 20;
 
     /// <summary>A half-typed cell is correct while the target starts with what was typed, so "ক" for "কা" is not wrong.</summary>
     public static IEnumerable<Cell> FeedbackCells(string target, string typed) {
@@ -72,14 +73,13 @@ class FocusPassage : RichTextBox {
     [StructLayout(LayoutKind.Sequential)]
     struct ParaFormat { public int cbSize; public uint dwMask; public short wNumbering, wReserved; public int dxStartIndent, dxRightIndent, dxOffset; public short wAlignment, cTabCount; [MarshalAs(UnmanagedType.ByValArray, SizeConst = 32)] public int[] rgxTabs; public int dySpaceBefore, dySpaceAfter, dyLineSpacing; public short sStyle; public byte bLineSpacingRule, bOutlineLevel; public short wShadingWeight, wShadingStyle, wNumberingStart, wNumberingStyle, wNumberingTab, wBorderSpace, wBorderWidth, wBorders; }
     [DllImport("user32.dll")] static extern IntPtr SendMessage(IntPtr hWnd, int msg, IntPtr wParam, ref ParaFormat lParam);
-    /// <summary>20, 24 and 30 twentieths of a line give 1, 1.2 and 1.5 lines (rule 5); other values are clamped. Mono's RichTextBox has no line spacing.</summary>
+    /// <summary>20, 24 and 30 twentieths of a line give 1, 1.2 and 1.5 lines (rule 5); other values are clamped. Mono's RichTextBox has no line spacing, so there it does nothing.</summary>
     public void SetLineSpacing(int value) {
-        if (!IsHandleCreated) return;
-        ParaFormat format = new ParaFormat { cbSize = Marshal.SizeOf(typeof(ParaFormat)), dwMask = 0x100, dyLineSpacing = Math.Max(20, Math.Min(30, value)), bLineSpacingRule = 5, rgxTabs = new int[32] };
+        spacing = Math.Max(20, Math.Min(30, value));
+        if (!IsHandleCreated || Type.GetType("Mono.Runtime") != null) return;
+        ParaFormat format = new ParaFormat { cbSize = Marshal.SizeOf(typeof(ParaFormat)), dwMask = 0x100, dyLineSpacing = spacing, bLineSpacingRule = 5, rgxTabs = new int[32] };
         int start = SelectionStart, length = SelectionLength;
-        try { SelectAll(); SendMessage(Handle, 0x447, IntPtr.Zero, ref format); }
-        catch (EntryPointNotFoundException) { } catch (DllNotFoundException) { }
-        finally { Select(start, length); }
+        SelectAll(); SendMessage(Handle, 0x447, IntPtr.Zero, ref format); Select(start, length);
     }
 
     void MatchLayoutFont() {
@@ -89,7 +89,7 @@ class FocusPassage : RichTextBox {
         try { int start = SelectionStart, length = SelectionLength; SelectAll(); SelectionFont = Font; Select(Math.Min(start, TextLength), Math.Min(length, Math.Max(0, TextLength - start))); }
         finally { formatting = false; }
     }
-    protected override void OnHandleCreated(EventArgs e) { base.OnHandleCreated(e); MatchLayoutFont(); }
+    protected override void OnHandleCreated(EventArgs e) { base.OnHandleCreated(e); MatchLayoutFont(); SetLineSpacing(spacing); }
     protected override void OnFontChanged(EventArgs e) { base.OnFontChanged(e); MatchLayoutFont(); Invalidate(); }
     protected override void OnTextChanged(EventArgs e) { base.OnTextChanged(e); if (model != Text) { model = Text; fills = new Color[TextLength]; typed = ""; } MatchLayoutFont(); Invalidate(); }
     protected override void OnVScroll(EventArgs e) { base.OnVScroll(e); Invalidate(); }
