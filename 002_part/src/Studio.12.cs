@@ -146,9 +146,10 @@ public partial class Studio : Form {
 		focusStats.Controls.AddRange(new Control[] { speed, accuracy, errors, time, feedback });
 
 		// The box is white on white with a 1-point font and no shortcuts, so it only collects
-		// keystrokes. MaxLength allows 30 characters past the passage, so a 9-character passage
+		// keystrokes. It does not wrap: Mono never finishes wrapping a second word into one pixel.
+		// MaxLength allows 30 characters past the passage, so a 9-character passage
 		// accepts 39.
-		entry = new GameInput { BanglaMode = mode == "unicode", Dock = DockStyle.None, Multiline = true, AutoSize = false, MinimumSize = Size.Empty, Font = new Font("Nirmala UI", 1), BackColor = Color.White, ForeColor = Color.White, BorderStyle = BorderStyle.None, ScrollBars = ScrollBars.None, ShortcutsEnabled = false, MaxLength = current.text.Length + 30 };
+		entry = new GameInput { BanglaMode = mode == "unicode", Dock = DockStyle.None, Multiline = true, AutoSize = false, MinimumSize = Size.Empty, Font = new Font("Nirmala UI", 1), BackColor = Color.White, ForeColor = Color.White, BorderStyle = BorderStyle.None, ScrollBars = ScrollBars.None, WordWrap = false, ShortcutsEnabled = false, MaxLength = current.text.Length + 30 };
 		entry.KeyDown += delegate(object s, KeyEventArgs e) {
 			TrackNativePracticeKey(e);
 			// Modifier keys neither click nor count. The counter only grows while it is non-null,
@@ -226,8 +227,14 @@ public partial class Studio : Form {
 		NumericUpDown number = new NumericUpDown { Name = "lesson-jump", Minimum = 1, Maximum = courses[mode].Length, Value = index + 1, Width = 85, Font = new Font("Segoe UI", 12) };
 		host.Controls.Add(number);
 		// The 1-based choice is turned into an index, so lesson 5 opens index 4. The menu closes
-		// before navigating rebuilds the view.
-		Button go = Button("যাও", delegate { int target = (int)number.Value - 1; focusMenu.Close(); NavigateLesson(target); }, 90);
+		// before navigating rebuilds the view. Mono keeps a menu closed from code as the target of
+		// every key, and the first key after the rebuild disposed it would crash, so that is let go.
+		Button go = Button("যাও", delegate {
+			int target = (int)number.Value - 1; focusMenu.Close();
+			var capture = typeof(Application).GetProperty("KeyboardCapture", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
+			if (capture != null && capture.GetValue(null, null) == focusMenu) capture.SetValue(null, null, null);
+			NavigateLesson(target);
+		}, 90);
 		go.Height = 32;
 		host.Controls.Add(go);
 		focusMenu.Items.Add(new ToolStripControlHost(host) { AutoSize = false, Width = 245, Height = 50 });
