@@ -344,7 +344,7 @@ public partial class Studio : Form {
                 Challenge = Convert.ToString(start["challenge"]);
                 poll = 0;
                 string request = new string('b', 64);
-                return System.Threading.Tasks.Task.FromResult(Reply(new { requestId = request, authorizeUrl = (UnsafeAuthorize ? "https://untrusted.example" : "https://typing-studio.example") + "/desktop-connect?request=" + request, code = "ABCD-1234", expiresAt = NativeCloudSync.UnixNow() + 600, pollInterval = 3 }));
+                return System.Threading.Tasks.Task.FromResult(Reply(new { requestId = request, authorizeUrl = (UnsafeAuthorize ? "https://untrusted.example" : NativeCloudSync.Origin) + "/desktop-connect?request=" + request, code = "ABCD-1234", expiresAt = NativeCloudSync.UnixNow() + 600, pollInterval = 3 }));
             }
             if (path == "/api/desktop/auth/poll") {
                 // The local dictionary named poll hides the counter field, which is why the

@@ -37,9 +37,7 @@ public partial class Studio : Form
             SetCloudStatus(CloudText("Google সংযোগ শুরু হচ্ছে…", "Starting Google connection…"));
             DesktopLogin pending = await cloud.BeginLoginAsync(login.Token);
             SetCloudStatus(CloudText("ব্রাউজারে Google বেছে Connect চাপো। মিলিয়ে নাও কোড: ", "Choose Google in the browser, then Connect. Check code: ") + pending.code);
-            var startInfo = new ProcessStartInfo(pending.authorizeUrl);
-            startInfo.UseShellExecute = true;
-            Process.Start(startInfo);
+            OpenExternal(pending.authorizeUrl);
             CloudLink saved = null;
             while (saved == null)
             {

@@ -60,7 +60,7 @@ public partial class Studio : Form {
   navigationButton("বাংলা Unicode",()=>{mode="unicode";Library();},135);
   navigationButton("বেলুন গেম",()=>Game(0),115);
   navigationButton("টাইপিংয়ের অনুপ্রেরণা",()=>Motivation(),205);
-  navigationButton("ওয়েবসাইট",()=>{try{string site="https://focus-typing.example/";Process.Start(new ProcessStartInfo(site){UseShellExecute=true});}catch(Exception x){MessageBox.Show(x.Message);}},110);
+  navigationButton("ওয়েবসাইট",()=>{try{string site="https://focus-typing.example/";OpenExternal(site);}catch(Exception x){MessageBox.Show(x.Message);}},110);
   // The Fill-docked strip is added before the Left-docked brand panel, so the strip takes only the
   // width the brand leaves; content and header follow the same pattern.
   header.Controls.Add(navigation);header.Controls.Add(brand);

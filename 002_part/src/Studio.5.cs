@@ -97,7 +97,7 @@ public partial class Studio : Form {
     /// The suffix is appended to a fixed base address and opened with the shell's default handler;
     /// a launch failure shows its message instead of propagating.
     /// </summary>
-    static void OpenPublicPage(string suffix){try{Process.Start(new ProcessStartInfo("https://typing-practice.example/"+suffix){UseShellExecute=true});}catch(Exception e){MessageBox.Show(e.Message);}}
+    static void OpenPublicPage(string suffix){try{OpenExternal("https://typing-practice.example/"+suffix);}catch(Exception e){MessageBox.Show(e.Message);}}
     /// <summary>
     /// Public builds always refuse, and test mode always allows. Otherwise the saved profile must
     /// say provider "google" and have an email equal, ignoring case, to the email in
