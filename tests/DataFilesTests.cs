@@ -7,6 +7,7 @@ using System.Web.Script.Serialization;
 using System.Windows.Forms;
 using Xunit;
 
+[Collection("WinForms")]
 public class DataFilesTests
 {
     static readonly string Base = AppDomain.CurrentDomain.BaseDirectory;
