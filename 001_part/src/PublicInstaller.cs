@@ -82,7 +82,7 @@ internal class PublicInstaller {
  /// </summary>
  static void CreateShortcut(string directory){
   Directory.CreateDirectory(directory);
-  Type t=Type.GetTypeFromProgID("WScript.Shell");dynamic shell=Activator.CreateInstance(t);string link=Path.Combine(directory,"Typovelle.lnk");dynamic shortcut=shell.CreateShortcut(link);
+  dynamic shell=Microsoft.VisualBasic.Interaction.CreateObject("WScript.Shell");string link=Path.Combine(directory,"Typovelle.lnk");dynamic shortcut=shell.CreateShortcut(link);
   if(File.Exists(link)&&!OwnedShortcut(shortcut))return;
   shortcut.TargetPath=Path.Combine(InstallPath,"Typovelle.exe");shortcut.WorkingDirectory=InstallPath;shortcut.IconLocation=Path.Combine(InstallPath,"TypeMaster.ico");shortcut.Description="Offline Bengali Unicode and English typing practice";shortcut.Save();
   string oldLink=Path.Combine(directory,"Typovelle Free.lnk");if(File.Exists(oldLink)&&OwnedShortcut(shell.CreateShortcut(oldLink)))File.Delete(oldLink);
@@ -108,7 +108,7 @@ internal class PublicInstaller {
    foreach(string relative in Allowed){string path=SafePath(target,relative);if(File.Exists(path))File.Delete(path);}
    if(Directory.Exists(target)&&Directory.GetFileSystemEntries(target).Length==0)Directory.Delete(target,false);
    foreach(string dir in new[]{Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory),Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.StartMenu),"Programs")}){
-    string link=Path.Combine(dir,"Typovelle.lnk");if(File.Exists(link)){dynamic shell=Activator.CreateInstance(Type.GetTypeFromProgID("WScript.Shell"));if(OwnedShortcut(shell.CreateShortcut(link)))File.Delete(link);}
+    string link=Path.Combine(dir,"Typovelle.lnk");if(File.Exists(link)){dynamic shell=Microsoft.VisualBasic.Interaction.CreateObject("WScript.Shell");if(OwnedShortcut(shell.CreateShortcut(link)))File.Delete(link);}
    }
    Registry.CurrentUser.DeleteSubKeyTree(RegistryKey,false);MessageBox.Show("Typovelle সরানো হয়েছে। তোমার অনুশীলনের ডেটা রাখা হয়েছে।",Product);return;
   }
@@ -116,4 +116,8 @@ internal class PublicInstaller {
   // Running from a temp copy lets Uninstall.exe inside the install folder be deleted too.
   string temp=Path.Combine(Path.GetTempPath(),"TypovelleFree-Uninstall-"+Guid.NewGuid().ToString("N")+".exe");File.Copy(Application.ExecutablePath,temp);Process.Start(new ProcessStartInfo(temp,"--remove \""+InstallPath+"\""){UseShellExecute=true});
  }
+#if UNINSTALL
+ // Uninstall.exe starts here and shows errors the way Main does.
+ static class Start{[STAThread] static void Main(string[] args){Application.EnableVisualStyles();try{Uninstall(args);}catch(Exception error){Environment.ExitCode=1;MessageBox.Show(error.Message,Product,MessageBoxButtons.OK,MessageBoxIcon.Error);}}}
+#endif
 }
