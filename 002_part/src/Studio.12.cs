@@ -146,10 +146,12 @@ public partial class Studio : Form {
 		focusStats.Controls.AddRange(new Control[] { speed, accuracy, errors, time, feedback });
 
 		// The box is white on white with a 1-point font and no shortcuts, so it only collects
-		// keystrokes. It does not wrap: Mono never finishes wrapping a second word into one pixel.
+		// keystrokes. It does not wrap, and its (off-screen) horizontal scroll bar leaves Mono no
+		// text area to scroll: in a box one pixel wide, Mono never finishes wrapping a second word,
+		// nor scrolling left to a caret that a Bengali composition moved back.
 		// MaxLength allows 30 characters past the passage, so a 9-character passage
 		// accepts 39.
-		entry = new GameInput { BanglaMode = mode == "unicode", Dock = DockStyle.None, Multiline = true, AutoSize = false, MinimumSize = Size.Empty, Font = new Font("Nirmala UI", 1), BackColor = Color.White, ForeColor = Color.White, BorderStyle = BorderStyle.None, ScrollBars = ScrollBars.None, WordWrap = false, ShortcutsEnabled = false, MaxLength = current.text.Length + 30 };
+		entry = new GameInput { BanglaMode = mode == "unicode", Dock = DockStyle.None, Multiline = true, AutoSize = false, MinimumSize = Size.Empty, Font = new Font("Nirmala UI", 1), BackColor = Color.White, ForeColor = Color.White, BorderStyle = BorderStyle.None, ScrollBars = ScrollBars.Horizontal, WordWrap = false, ShortcutsEnabled = false, MaxLength = current.text.Length + 30 };
 		entry.KeyDown += delegate(object s, KeyEventArgs e) {
 			TrackNativePracticeKey(e);
 			// Modifier keys neither click nor count. The counter only grows while it is non-null,
