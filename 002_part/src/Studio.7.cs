@@ -95,8 +95,9 @@ public partial class Studio : Form {
         else { var latestTest = fullTests.Last(); var comparable = fullTests.Where(s => Math.Abs(PracticeStore.Duration(s) - PracticeStore.Duration(latestTest)) <= 1).ToList(); alpha.Controls.Add(Label(LX("একই সময়ের পরীক্ষায় সেরা: ", "Best for this duration: ") + comparable.Max(s => s.wpm) + " WPM", 15, mint)); alpha.Controls.Add(Label(LX("সময়সীমা ", "Duration ") + (PracticeStore.Duration(latestTest) / 60.0) + LX(" মিনিট", " min"), 11)); }
         cards.Controls.Add(alpha, 1, 0);
 
-        // The chart receives all sessions of the mode, not only eligible ones.
-        var sevenDayHistory = modeHistorySessions; var chart = CoachCard(cardW); chart.Controls.Add(Label(LX("গত সাত দিনের অগ্রগতি", "Your last seven days"), 19)); chart.Controls.Add(new ProgressChart(sevenDayHistory, Math.Max(280, cardW - 50))); chart.Controls.Add(Label(LX("গতি একই সময়সীমার সম্পূর্ণ পরীক্ষা থেকে।", "Speed uses completed tests of the same duration."), 10)); cards.Controls.Add(chart, 0, 1);
+        // The chart receives all sessions of the mode, not only eligible ones; with none, a hint
+        // stands in its place rather than an empty graph.
+        var sevenDayHistory = modeHistorySessions; var chart = CoachCard(cardW); chart.Controls.Add(Label(LX("গত সাত দিনের অগ্রগতি", "Your last seven days"), 19)); if (sevenDayHistory.Count == 0) chart.Controls.Add(Label(LX("প্রথম অনুশীলনের পর তোমার গ্রাফ এখানে দেখা যাবে।", "Your graph appears here after your first practice."), 11)); else chart.Controls.Add(new ProgressChart(sevenDayHistory, Math.Max(280, cardW - 50))); chart.Controls.Add(Label(LX("গতি একই সময়সীমার সম্পূর্ণ পরীক্ষা থেকে।", "Speed uses completed tests of the same duration."), 10)); cards.Controls.Add(chart, 0, 1);
         var weak = CoachCard(cardW); weak.Controls.Add(Label(LX("পরের চর্চা কী হবে?", "What should you practise next?"), 19));
         // Three messages: no eligible history, no weak letters found, or the six letters with the
         // highest counts, each shown through BengaliKeys.Legend.
