@@ -62,7 +62,7 @@ public partial class Studio : Form {
     /// <summary>
     /// Commits the typing trace of an attempt that began an online assessment, once. The service's
     /// recomputed history row replaces the local one; its result counts for the course only for an
-    /// ordinary lesson, as in Finish. A failure leaves the local attempt as it was.
+    /// ordinary lesson with a sufficient sample, as in Finish. A failure leaves the local attempt as it was.
     /// </summary>
     async void VerifyNativeAssessment(Result r) {
         if (testing || cloud == null || cloud.CurrentLink == null || assessmentTrace == null || assessmentProof == null) return;
@@ -73,7 +73,7 @@ public partial class Studio : Form {
             CloudAssessmentReceipt receipt = await cloud.CommitAssessmentAsync(await proof, r.attemptHistoryId, trace, elapsed, keys, cloudLifetime.Token);
             if (IsDisposed || epoch != cloudEpoch) return;
             PracticeStore.MergeShared(dataDir, new[] { receipt.history });
-            if (receipt.kind == "lesson") { results = ProgressStore.Merge(results, new Dictionary<string, Result> { { receipt.lessonId, receipt.result } }); Save(); }
+            if (receipt.kind == "lesson" && receipt.result.sufficientSample == true) { results = ProgressStore.Merge(results, new Dictionary<string, Result> { { receipt.lessonId, receipt.result } }); Save(); }
             foreach (LessonResultView view in OwnedForms.OfType<LessonResultView>()) view.ApplyServerResult(receipt.result);
             RequestCloudSync();
         }
