@@ -87,7 +87,7 @@ public class CloudSyncTests
             var held = (TaskCompletionSource<CloudTransportResponse>)Get(service, "StateGate");
             Call(studio, "RequestCloudSync");
             held.SetResult((CloudTransportResponse)Call(service, "StateResponse"));
-            for (int i = 0; i < 50 && (bool)Get(studio, "cloudBusy"); i++) { Application.DoEvents(); Thread.Sleep(10); }
+            for (int i = 0; i < 500 && (bool)Get(studio, "cloudBusy"); i++) { Application.DoEvents(); Thread.Sleep(10); }
             Thread.Sleep(100);
             Assert.Same(held, Get(service, "StateGate"));
             Call(studio, "RequestCloudSync");

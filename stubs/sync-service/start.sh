@@ -9,7 +9,7 @@ exe=$here/bin/Debug/net48/SyncService.exe
 cert=$here/bin/cert
 if [ ! -f "$cert/server.pfx" ]; then
   mkdir -p "$cert"
-  openssl req -x509 -newkey rsa:2048 -nodes -days 30 -subj "/CN=Typovelle sync stand-in CA" -keyout "$cert/ca.key" -out "$cert/ca.crt" \
+  openssl req -x509 -newkey rsa:2048 -nodes -days 30 -subj "/CN=Typovelle sync stand-in CA $(date +%s)" -keyout "$cert/ca.key" -out "$cert/ca.crt" \
     -addext basicConstraints=critical,CA:TRUE -addext keyUsage=critical,keyCertSign,cRLSign 2>/dev/null
   openssl req -newkey rsa:2048 -nodes -subj "/CN=localhost" -keyout "$cert/server.key" -out "$cert/server.csr" 2>/dev/null
   printf 'subjectAltName=DNS:localhost,IP:127.0.0.1\nbasicConstraints=CA:FALSE\nextendedKeyUsage=serverAuth\n' > "$cert/server.ext"
