@@ -79,6 +79,10 @@ public class CloudSyncTests
     public void OnlyOneSyncRunsAtATime()
     {
         string guest = Scratch(); var service = NewService();
+        // As on the window's thread, the sync's continuations come back through the message loop.
+        var previous = SynchronizationContext.Current;
+        SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+        try {
         using (var sync = SignedIn(guest, service))
         using (var studio = Linked(sync, guest))
         {
@@ -87,12 +91,13 @@ public class CloudSyncTests
             var held = (TaskCompletionSource<CloudTransportResponse>)Get(service, "StateGate");
             Call(studio, "RequestCloudSync");
             held.SetResult((CloudTransportResponse)Call(service, "StateResponse"));
-            for (int i = 0; i < 500 && (bool)Get(studio, "cloudBusy"); i++) { Application.DoEvents(); Thread.Sleep(10); }
+            for (int i = 0; i < 50 && (bool)Get(studio, "cloudBusy"); i++) { Application.DoEvents(); Thread.Sleep(10); }
             Thread.Sleep(100);
             Assert.Same(held, Get(service, "StateGate"));
             Call(studio, "RequestCloudSync");
             Assert.NotSame(held, Get(service, "StateGate"));
         }
+        } finally { SynchronizationContext.SetSynchronizationContext(previous); }
     }
 
     [Fact] // sign-out from the window: the service revokes, the link file goes, and guest progress comes back unmixed

@@ -3,6 +3,9 @@ using System.Diagnostics;
 using System.IO;
 using Xunit;
 
+// Windows Forms tests and the self-check runs share one display: they run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 /// <summary>
 /// Each of the app's own self-checks, run as its users run it: Typovelle.exe with the switch under
 /// Mono, then its report read for PASS.
