@@ -28,6 +28,7 @@ public partial class Studio : Form {
     static void VerifyNavigationUI() {
         string progressDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "TypeMasterBD", "Data");
         string result = Path.Combine(progressDir, "lesson-navigation-verification.txt");
+        Directory.CreateDirectory(progressDir);
         try {
             using (Studio form = new Studio(true)) {
                 form.Show();

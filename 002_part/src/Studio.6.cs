@@ -227,6 +227,7 @@ public partial class Studio : Form {
     /// </summary>
     static void VerifyCoachUI() {
         string output = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"TypeMasterBD","Data","coach-ui-verification.txt");
+        Directory.CreateDirectory(Path.GetDirectoryName(output));
         try {
             using(var app = new Studio(true)) {
                 app.Show(); Application.DoEvents();
