@@ -330,10 +330,15 @@ public partial class Studio : Form {
   passage.SelectAll();passage.SelectionColor=FocusPalette.Ink;passage.SelectionBackColor=Color.White;
   int n=Math.Min(val.Length,current.text.Length);
   // Only attempted cells are coloured: wrong ones at once, correct ones once complete. Everything
-  // else keeps the plain ink set just above.
+  // else keeps the plain ink set just above. Each run of equally judged cells takes one selection,
+  // as Mono lays out the whole paragraph again on every colour change.
+  int from=0,to=0;bool ok=true;
+  Action mark=()=>{if(to>from){passage.Select(from,to-from);passage.SelectionColor=ok?FocusPalette.Correct:FocusPalette.Wrong;passage.SelectionBackColor=ok?FocusPalette.CorrectFill:FocusPalette.Error;}};
   foreach(FocusPassage.Cell cell in FocusPassage.FeedbackCells(current.text,val)) if(cell.Attempted&&(!cell.Correct||cell.Complete)) {
-   passage.Select(cell.Start,cell.Length);passage.SelectionColor=cell.Correct?FocusPalette.Correct:FocusPalette.Wrong;passage.SelectionBackColor=cell.Correct?FocusPalette.CorrectFill:FocusPalette.Error;
+   if(cell.Correct!=ok||cell.Start!=to){mark();from=cell.Start;ok=cell.Correct;}
+   to=cell.Start+cell.Length;
   }
+  mark();
   FocusPassage focus=passage as FocusPassage;if(focus!=null)focus.SetTypedValue(val);
   ReadingViewport.Follow(passage,n);
   // The caret is left after the last compared character, n.
