@@ -62,7 +62,8 @@ static class NativeTheme {
             c.ForeColor = c is GameInput && c.Font.Size <= 1.5f ? c.BackColor : (c is FocusPassage ? FocusPalette.Ink : (lessonFocus ? a.Fore : (c is RichTextBox && c.Name=="lesson-passage" ? SourceNeutral : Foreground(a.Fore))));
             var button = c as Button; if (button != null) {
                 button.FlatAppearance.BorderColor = lessonFocus ? Color.White : (Dark ? Color.FromArgb(86,111,124) : Color.FromArgb(196,213,224));
-                button.FlatAppearance.MouseOverBackColor = lessonFocus ? Color.FromArgb(244,246,248) : (Dark ? Color.FromArgb(49,73,78) : Color.FromArgb(232,243,252));
+                // A dark button (the header, a selected mint choice) keeps a dark hover, so its white caption stays readable.
+                button.FlatAppearance.MouseOverBackColor = lessonFocus ? Color.FromArgb(244,246,248) : (Dark ? Color.FromArgb(49,73,78) : ((a.Back.R*.2126 + a.Back.G*.7152 + a.Back.B*.0722) / 255.0 <= .53 ? Color.FromArgb(60,78,91) : Color.FromArgb(232,243,252)));
             }
         } finally { painting=was; } c.Invalidate();
     }

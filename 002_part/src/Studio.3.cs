@@ -226,7 +226,7 @@ public partial class Studio : Form {
         p.Controls.Add(Button("অগ্রগতির ব্যাকআপ", () => { using (var d = new SaveFileDialog { Filter = "JSON|*.json", FileName = "Typovelle-progress.json" }) if (d.ShowDialog() == DialogResult.OK) File.WriteAllText(d.FileName, json.Serialize(results), Encoding.UTF8); }, 240));
         // Restore replaces results outright instead of merging, then saves. Any read failure asks
         // the user to pick a valid file.
-        p.Controls.Add(Button("ব্যাকআপ ফিরিয়ে আনো", () => { using (var d = new OpenFileDialog { Filter = "JSON|*.json" }) if (d.ShowDialog() == DialogResult.OK) { try { var loaded = ProgressStore.Read(d.FileName); results = loaded; Save(); MessageBox.Show("ব্যাকআপ ফিরিয়ে আনা হয়েছে।"); } catch { MessageBox.Show("সঠিক ব্যাকআপ ফাইল নির্বাচন করো।"); } } }, 240));
+        p.Controls.Add(Button("ব্যাকআপ ফিরিয়ে আনো", () => { using (var d = new OpenFileDialog { Filter = "JSON|*.json" }) if (d.ShowDialog() == DialogResult.OK) { try { var loaded = ProgressStore.Read(d.FileName); results = loaded; Save(); MessageBox.Show(Ui.Text("ব্যাকআপ ফিরিয়ে আনা হয়েছে।")); } catch { MessageBox.Show(Ui.Text("সঠিক ব্যাকআপ ফাইল নির্বাচন করো।")); } } }, 240));
     }
     public static MemoryStream Wave(bool bad) {
         // Writes a 16-bit mono PCM WAV header and then samples. Despite its name, seconds holds a
