@@ -10,25 +10,17 @@ public class SmallTypesTests
     static Dictionary<string, Result> Passed(params string[] ids) { return ids.ToDictionary(id => id, id => new Result { lessonId = id, passed = true }); }
 
     [Fact]
-    public void ResumeMovesPastAFinishedCheckpointButNotBeyondTheLastLesson()
+    public void ResumeRulesPickTheLessonToContinue()
     {
         var lessons = Course(10);
+        // A checkpoint resumes on itself, or past it once finished, never beyond the last lesson.
         Assert.Equal(3, Studio.ResolveResumeIndex(lessons, Passed(), "english-4", false));
         Assert.Equal(4, Studio.ResolveResumeIndex(lessons, Passed(), "english-4", true));
         Assert.Equal(9, Studio.ResolveResumeIndex(lessons, Passed(), "english-10", true));
-    }
-
-    [Fact]
-    public void ResumeWithoutCheckpointGoesToTheFirstLessonNotPassed()
-    {
+        // Without a known checkpoint: the first lesson not passed, or the last when all are.
         var records = Passed("english-1", "english-2");
         records["english-3"] = new Result { lessonId = "english-3", passed = false };
-        Assert.Equal(2, Studio.ResolveResumeIndex(Course(10), records, "unknown", true));
-    }
-
-    [Fact]
-    public void ResumeWithEveryLessonPassedStaysOnTheLast()
-    {
+        Assert.Equal(2, Studio.ResolveResumeIndex(lessons, records, "unknown", true));
         Assert.Equal(2, Studio.ResolveResumeIndex(Course(3), Passed("english-1", "english-2", "english-3"), null, false));
     }
 
