@@ -15,7 +15,6 @@ using System.Linq;
 using System.Net;
 using System.Net.Security;
 using System.Net.Sockets;
-using System.Reflection;
 using System.Security.Authentication;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
@@ -48,11 +47,6 @@ static class SyncService {
     static string B64(byte[] b) { return Convert.ToBase64String(b).TrimEnd('=').Replace('+', '-').Replace('/', '_'); }
     static byte[] Sha(string s, Encoding e) { using (var sha = SHA256.Create()) return sha.ComputeHash(e.GetBytes(s)); }
     static Reply Answer(int status, object value) { return new Reply { status = status, body = Json().Serialize(value) }; }
-    /// <summary>Calls an internal rule of the app (PracticeStore.Validate, LessonResultView.Weak) and rethrows its own exception.</summary>
-    static object App(string type, string method, params object[] args) {
-        try { return typeof(Result).Assembly.GetType(type).GetMethod(method, BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic).Invoke(null, args); }
-        catch (TargetInvocationException e) { throw e.InnerException; }
-    }
 
     static void Main(string[] args) {
         origin = args[0].TrimEnd('/'); certificate = new X509Certificate2(args[1], args[2]);
@@ -147,7 +141,7 @@ static class SyncService {
         Dictionary<string, Result> results = NativeCloudSync.NormalizeResults(upload.results);
         List<PracticeSession> rows = upload.history ?? new List<PracticeSession>();
         if (rows.Count > 100) return Answer(400, new { error = "Too many rows" });
-        foreach (PracticeSession row in rows) App("PracticeStore", "Validate", row);
+        foreach (PracticeSession row in rows) PracticeStore.Validate(row);
         account.results = ProgressStore.Merge(account.results, results);
         foreach (PracticeSession row in rows) AddHistory(account, row);
         return Answer(200, State(account, grant));
@@ -201,9 +195,9 @@ static class SyncService {
         TypingMetrics m = TypingAssessment.Metrics(before, attempt.text, seconds, attemptsCount, mistakes, keys);
         if (attempt.kind == "test" && elapsed / 1000.0 < attempt.duration - .1) m.sufficientSample = false;
         bool lessonKind = attempt.kind == "lesson"; string date = DateTime.UtcNow.ToString("yyyy-MM-dd'T'HH:mm:ss.fff'Z'", CultureInfo.InvariantCulture);
-        var result = new Result { wpm = m.wpm, accuracy = m.accuracy, passed = m.sufficientSample && m.correctCount > 0 && m.wpm >= attempt.target && m.accuracy >= attempt.accuracy, date = date, stars = TypingAssessment.Stars(m, attempt.target), seconds = seconds, errors = mistakes, weak = (string)App("LessonResultView", "Weak", weak), typedCount = m.typedCount, keystrokes = m.keystrokes, committedInputs = m.committedInputs, uncorrectedErrors = m.uncorrectedErrors, correctedErrors = m.correctedErrors, sufficientSample = m.sufficientSample, metricVersion = TypingAssessment.Version, testDuration = lessonKind ? (double?)null : attempt.duration, attemptHistoryId = historyId, verificationId = id, verificationStatus = "server-recomputed", lessonId = lessonKind ? attempt.lessonId : null, contentVersion = lessonKind ? attempt.contentVersion : null };
+        var result = new Result { wpm = m.wpm, accuracy = m.accuracy, passed = m.sufficientSample && m.correctCount > 0 && m.wpm >= attempt.target && m.accuracy >= attempt.accuracy, date = date, stars = TypingAssessment.Stars(m, attempt.target), seconds = seconds, errors = mistakes, weak = LessonResultView.Weak(weak), typedCount = m.typedCount, keystrokes = m.keystrokes, committedInputs = m.committedInputs, uncorrectedErrors = m.uncorrectedErrors, correctedErrors = m.correctedErrors, sufficientSample = m.sufficientSample, metricVersion = TypingAssessment.Version, testDuration = lessonKind ? (double?)null : attempt.duration, attemptHistoryId = historyId, verificationId = id, verificationStatus = "server-recomputed", lessonId = lessonKind ? attempt.lessonId : null, contentVersion = lessonKind ? attempt.contentVersion : null };
         var history = new PracticeSession { id = historyId, language = attempt.language, kind = attempt.kind, scope = attempt.scope, wpm = m.wpm, accuracy = m.accuracy, seconds = seconds, activeSeconds = Math.Min(seconds, active), date = date, weak = weak.ToDictionary(k => k.Key.ToString(), k => k.Value), typedCount = m.typedCount, keystrokes = m.keystrokes, committedInputs = m.committedInputs, uncorrectedErrors = m.uncorrectedErrors, correctedErrors = m.correctedErrors, sufficientSample = m.sufficientSample, metricVersion = TypingAssessment.Version, testDuration = result.testDuration, attemptHistoryId = historyId, verificationId = id, verificationStatus = "server-recomputed", lessonId = result.lessonId, contentVersion = result.contentVersion };
-        App("PracticeStore", "Validate", history);
+        PracticeStore.Validate(history);
         // Course progress is kept for ordinary lessons with a sufficient sample, as Finish keeps it.
         if (lessonKind && m.sufficientSample) account.results = ProgressStore.Merge(account.results, new Dictionary<string, Result> { { attempt.lessonId, result } });
         AddHistory(account, history);
