@@ -26,6 +26,8 @@ public class CatalogTests
             Header(s, "English");
             Assert.Equal(40, Tiles(s).Length);
             Assert.All(Tiles(s), tag => Assert.StartsWith("english-", tag));
+            Named<TextBox>(s, "catalog-search").Text = "খুঁজে"; Pump(400);
+            Assert.Contains("english-1", Tiles(s));
             Named<TextBox>(s, "catalog-search").Text = "600"; Pump(400);
             Assert.Equal(new[] { "english-600" }, Tiles(s));
             Header(s, "বাংলা Unicode");

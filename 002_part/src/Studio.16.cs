@@ -33,7 +33,7 @@ public partial class Studio : Form {
         Func<Lesson, bool> passed = l => results.ContainsKey(l.id) && results[l.id] != null && results[l.id].passed;
         var matches = (all ? new[] { "unicode", "english" } : new[] { mode }).SelectMany(language => courses[language].Select((lesson, i) => new { language, lesson, i }))
             .Where(x => chapter == 0 || x.i >= ChapterStarts[chapter - 1] && x.i < ChapterEnds[chapter - 1])
-            .Where(x => query.Length == 0 || (byNumber ? x.lesson.number == number : (x.lesson.title ?? "").IndexOf(query, StringComparison.OrdinalIgnoreCase) >= 0 || (x.lesson.unitTitle ?? "").IndexOf(query, StringComparison.OrdinalIgnoreCase) >= 0))
+            .Where(x => query.Length == 0 || (byNumber ? x.lesson.number == number : new[] { x.lesson.title, x.lesson.unitTitle, Ui.Text(x.lesson.title), Ui.Text(x.lesson.unitTitle) }.Any(text => (text ?? "").IndexOf(query, StringComparison.OrdinalIgnoreCase) >= 0)))
             .Where(x => catalogStatus == "passed" ? passed(x.lesson) : catalogStatus == "progress" ? !passed(x.lesson) && (completed.Contains(x.lesson.id) || started.Contains(x.lesson.id)) : catalogStatus == "new" ? !completed.Contains(x.lesson.id) && !started.Contains(x.lesson.id) : catalogStatus != "bookmarks" || bookmarks.Contains(x.lesson.id))
             .ToList();
         string filter = (all ? "all" : mode) + "|" + query + "|" + chapter + "|" + catalogStatus;
