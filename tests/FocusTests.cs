@@ -56,5 +56,7 @@ public class FocusTests
         using (var keyboard = Painted('ই', true, false)) Assert.Equal(FocusHands.Finger(Keys.G), keyboard.GuideFinger);
         using (var keyboard = Painted('ই', true, true)) Assert.Equal(FocusHands.Finger(Keys.D), keyboard.GuideFinger);
         using (var keyboard = Painted('\0', false, false)) Assert.True(keyboard.GuideTarget.IsEmpty);
+        // Number-row keys have two-letter names (D1) and are placed by their legend: ১ is the left little finger.
+        using (var keyboard = Painted('১', true, false)) Assert.Equal(0, keyboard.GuideFinger);
     }
 }

@@ -117,9 +117,10 @@ class BalloonGame : Form
         cs=Studio.AudioStream(false); es=Studio.AudioStream(true);
         click=new PolyphonicWave(cs); error=new PolyphonicWave(es);
         click.Load(); error.Load();
-        // Changing pace aborts any running round: the clock resets, input is disabled and ready
-        // goes false, so the new pace applies only after Start is pressed.
-        difficulty.SelectedIndexChanged+=delegate{composition.Stop();clock.Reset();ready=false;round.Configure(difficulty.SelectedIndex==1,difficulty.SelectedIndex==2);input.Enabled=false;reportedFailure=false;restart.Text=TextFor("শুরু করো ▶","Start ▶");UpdateStatus();Invalidate();};
+        // Changing pace aborts any running round: the clock resets, the hop and error stamps go back
+        // into the past, input is disabled and ready goes false, so the new pace applies only after
+        // Start is pressed.
+        difficulty.SelectedIndexChanged+=delegate{composition.Stop();clock.Reset();hopAt=errorAt=-10;fromSlot=0;ready=false;round.Configure(difficulty.SelectedIndex==1,difficulty.SelectedIndex==2);input.Enabled=false;reportedFailure=false;restart.Text=TextFor("শুরু করো ▶","Start ▶");UpdateStatus();Invalidate();};
         // A text change counts as an attempt only when no programmatic clear is running, no prefix
         // key is pending and no composition is open; Committed runs the check directly. Shift,
         // Control or Alt alone make no click.

@@ -92,17 +92,20 @@ public static class BengaliKeys
 
     public static string Finger(Keys key)
     {
-        // A key whose name is longer than one letter fails every Length check below and falls
+        // A key with a one-character English legend, such as D1 ("1") or Oemtilde ("`"), is
+        // placed by that legend, and Tab by its code; a key in no column, such as Enter, falls
         // through to the right little finger.
         string n = key.ToString().ToLowerInvariant();
+        var cap = Find(key);
+        if (cap != null && cap.En.Length == 1) n = cap.En;
         if (key == Keys.Space) return "বুড়ো আঙুল";
-        if ("qaz".Contains(n) && n.Length==1) return "বাম কনিষ্ঠা";   // physical left column
-        if ("wsx".Contains(n) && n.Length==1) return "বাম অনামিকা";
-        if ("edc".Contains(n) && n.Length==1) return "বাম মধ্যমা";
-        if ("rfvtgb".Contains(n) && n.Length==1) return "বাম তর্জনী";
-        if ("yhnujm".Contains(n) && n.Length==1) return "ডান তর্জনী";
-        if ("ik".Contains(n) && n.Length==1) return "ডান মধ্যমা";
-        if ("ol".Contains(n) && n.Length==1) return "ডান অনামিকা";
+        if (("`1qaz".Contains(n) && n.Length==1) || key == Keys.Tab) return "বাম কনিষ্ঠা";   // physical left column
+        if ("2wsx".Contains(n) && n.Length==1) return "বাম অনামিকা";
+        if ("3edc".Contains(n) && n.Length==1) return "বাম মধ্যমা";
+        if ("45rfvtgb".Contains(n) && n.Length==1) return "বাম তর্জনী";
+        if ("67yhnujm".Contains(n) && n.Length==1) return "ডান তর্জনী";
+        if ("8ik,".Contains(n) && n.Length==1) return "ডান মধ্যমা";
+        if ("9ol.".Contains(n) && n.Length==1) return "ডান অনামিকা";
         return "ডান কনিষ্ঠা";
     }
 

@@ -14,7 +14,7 @@ using System.Windows.Forms;
 
 static class FocusHands {
     static readonly string[] Names = { "বাম কনিষ্ঠা", "বাম অনামিকা", "বাম মধ্যমা", "বাম তর্জনী", "বুড়ো আঙুল", "", "ডান তর্জনী", "ডান মধ্যমা", "ডান অনামিকা", "ডান কনিষ্ঠা" };
-    /// <summary>Space gives 4 (a thumb); keys BengaliKeys.Finger does not place on a letter column give 9.</summary>
+    /// <summary>Space gives 4 (a thumb); keys BengaliKeys.Finger does not place on a column give 9.</summary>
     public static int Finger(Keys key) { return Array.IndexOf(Names, BengaliKeys.Finger(key)); }
 }
 

@@ -339,9 +339,9 @@ public partial class Studio : Form {
       string folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "TypeMasterBD", "Website-3.5.0");
       // The process gets UseShellExecute false, because CreateNoWindow only takes effect when the
       // shell is not used; it runs server.js with --account from its own folder and is not waited
-      // on.
+      // on, only its handle is released.
       ProcessStartInfo start = new ProcessStartInfo(Path.Combine(folder, "node.exe"), "\"" + Path.Combine(folder, "server.js") + "\" --account") { UseShellExecute = false, CreateNoWindow = true, WorkingDirectory = folder, WindowStyle = ProcessWindowStyle.Hidden };
-      Process.Start(start);
+      using (Process.Start(start)) { }
     }
     catch (Exception error) { MessageBox.Show(error.Message); }
   }

@@ -260,10 +260,11 @@ public partial class Studio : Form {
         if (correct && delta >= 50 && delta <= 3000) { count.count += 1; count.total += (int)delta; }
     }
     string NativeKeysFile(string directory, string language) { return Path.Combine(directory, "key-map-" + language + ".json"); }
-    Dictionary<string, NativeKeyCounts> ReadNativeKeySamples(string file) {
+    Dictionary<string, NativeKeyCounts> ReadNativeKeySamples(string file, bool saving = false) {
         try {
             // A missing file, a file over 100,000 bytes or any read or parse failure yields an
-            // empty map, so the key map never fails to open.
+            // empty map, so the key map never fails to open. While saving, a read or access error
+            // is passed on instead, so the save is skipped rather than overwriting the stored map.
             if (!File.Exists(file) || new FileInfo(file).Length > 100000) return new Dictionary<string, NativeKeyCounts>();
             var loaded = json.Deserialize<Dictionary<string, NativeKeyCounts>>(File.ReadAllText(file));
             // Entries that break the counting rules are dropped. These include negative values,
@@ -272,7 +273,7 @@ public partial class Studio : Form {
             return loaded.Where(item => item.Value != null && item.Value.attempts >= 0 && item.Value.attempts <= 200000 &&
                 item.Value.errors >= 0 && item.Value.errors <= item.Value.attempts && item.Value.count >= 0 &&
                 item.Value.count <= item.Value.attempts && item.Value.total >= 0 && item.Value.total <= item.Value.count * 3000).ToDictionary(item => item.Key, item => item.Value);
-        } catch { return new Dictionary<string, NativeKeyCounts>(); }
+        } catch (Exception error) when (!saving || !(error is IOException || error is UnauthorizedAccessException)) { return new Dictionary<string, NativeKeyCounts>(); }
     }
     void SaveNativeKeySamples() {
         // Nothing is written during tests, when no samples exist, or when dataDir no longer
@@ -288,7 +289,7 @@ public partial class Studio : Form {
                 // stay in memory for a later call. An abandoned mutex is treated as acquired.
                 try { owned = mutex.WaitOne(100); } catch (AbandonedMutexException) { owned = true; }
                 if (!owned) return;
-                var counts = ReadNativeKeySamples(file);
+                var counts = ReadNativeKeySamples(file, true);
                 foreach (var pair in nativeKeySamples) {
                     NativeKeyCounts saved;
                     if (!counts.TryGetValue(pair.Key, out saved)) counts[pair.Key] = saved = new NativeKeyCounts();

@@ -131,9 +131,9 @@ public partial class Studio : Form {
         if (args.Length > 0 && args[0] == "--verify-theme-ui") { VerifyThemeUI(); return; }
         if (args.Length > 0 && args[0] == "--verify-coach-ui") { VerifyCoachUI(); return; }
         // Unlike --verify-audit-ui, a failure here is caught and its full text is written to a
-        // file in the TypeMasterBD data folder whatever the release flavor; the process then ends
-        // normally.
-        if (args.Length > 0 && args[0] == "--verify-ui") { try { VerifyAuditUI(); } catch (Exception exception) { File.WriteAllText(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "TypeMasterBD", "Data", "ui-verification.txt"), exception.ToString()); } return; }
+        // file in the TypeMasterBD data folder, created if missing, whatever the release flavor; the
+        // process then ends normally.
+        if (args.Length > 0 && args[0] == "--verify-ui") { try { VerifyAuditUI(); } catch (Exception exception) { string folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "TypeMasterBD", "Data"); Directory.CreateDirectory(folder); File.WriteAllText(Path.Combine(folder, "ui-verification.txt"), exception.ToString()); } return; }
         if (args.Length > 0 && args[0] == "--open-game") {
             // The game becomes the only window, and no Studio is created on this path.
             Application.Run(new BalloonGame(false, "fj", 5));
