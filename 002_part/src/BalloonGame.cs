@@ -26,7 +26,7 @@ class BalloonGame : Form
     private readonly Button restart;
     private readonly ComboBox difficulty;
     private readonly PolyphonicWave click, error;
-    private readonly MemoryStream cs, es;
+    private readonly MemoryStream clickStream, errorStream;
     private bool clearing, ready, reportedFailure;
     /// <summary>
     /// Both start ten seconds in the past, so the 0.45 s hop and the 0.3 s wrong-key ring flash are
@@ -114,8 +114,8 @@ class BalloonGame : Form
         Controls.Add(input);
         // The click stream is requested with false and the error stream with true. Both streams
         // stay open for the players and are disposed only on close, after the players.
-        cs=Studio.AudioStream(false); es=Studio.AudioStream(true);
-        click=new PolyphonicWave(cs); error=new PolyphonicWave(es);
+        clickStream=Studio.AudioStream(false); errorStream=Studio.AudioStream(true);
+        click=new PolyphonicWave(clickStream); error=new PolyphonicWave(errorStream);
         click.Load(); error.Load();
         // Changing pace aborts any running round: the clock resets, the hop and error stamps go back
         // into the past, input is disabled and ready goes false, so the new pace applies only after
@@ -132,7 +132,7 @@ class BalloonGame : Form
         animation.Start();
         // KeyPreview, set above, lets the form see Escape even while the input box has focus.
         Ui.Attach(this); KeyDown+=delegate(object s,KeyEventArgs e){if(e.KeyCode==Keys.Escape)Close();};
-        FormClosed+=delegate{animation.Dispose();composition.Dispose();clock.Stop();click.Dispose();error.Dispose();cs.Dispose();es.Dispose();};
+        FormClosed+=delegate{animation.Dispose();composition.Dispose();clock.Stop();click.Dispose();error.Dispose();clickStream.Dispose();errorStream.Dispose();};
         UpdateStatus();
     }
 
@@ -242,7 +242,7 @@ class BalloonGame : Form
             throw new Exception("UI error input");
         // Nineteen more correct letters bring the score to the 20 that wins. The win must disable
         // input, stop the clock and list the mistyped letter in the status.
-        for (int i = 1; i < 20; i++) input.Text = round.Target.ToString();
+        for (int i = 1; i < BalloonRound.Goal; i++) input.Text = round.Target.ToString();
         if (!round.Won || input.Enabled || clock.IsRunning ||
             !status.Text.Contains(first + " (1)")) throw new Exception("UI completion feedback");
         Restart();
@@ -256,7 +256,7 @@ class BalloonGame : Form
         // In untimed mode, advancing to a huge time must not fail the round.
         difficulty.SelectedIndex = 2; restart.PerformClick(); round.Advance(100000);
         if (round.Failed || !round.Untimed || !input.Enabled) throw new Exception("Untimed input");
-        for (int i = 0; i < 20; i++) input.Text = round.Target.ToString();
+        for (int i = 0; i < BalloonRound.Goal; i++) input.Text = round.Target.ToString();
         if (!round.Won || input.Enabled) throw new Exception("Untimed UI completion");
         difficulty.SelectedIndex = 0; Restart();
         if (round.Easy || round.Untimed || round.Failed || round.Score != 0)
@@ -331,38 +331,38 @@ class BalloonGame : Form
         }
         PointF target = BalloonPosition(round.Active);
         // The figure rests 85 px below the active balloon's bottom.
-        float planeX = target.X, planeY = target.Y + height + 85;
+        float figureX = target.X, figureY = target.Y + height + 85;
         // Hop progress goes from 0 to 1 over 0.45 s. At t = 0.5 the figure is halfway between
         // slots and 90 px higher because of the sine arc.
         double t = Math.Min(1, Math.Max(0, (Now - hopAt) / .45));
         if (Ui.Motion && t < 1 && !round.Failed && !round.Won) {
             PointF from = BalloonPosition(fromSlot);
-            planeX = from.X + (target.X - from.X) * (float)t;
-            planeY = from.Y + height + 85 + (target.Y - from.Y) * (float)t -
+            figureX = from.X + (target.X - from.X) * (float)t;
+            figureY = from.Y + height + 85 + (target.Y - from.Y) * (float)t -
                 (float)Math.Sin(t * Math.PI) * 90;
         }
         // On failure the figure falls 480·s² px as s seconds pass after FailureAt, or is pushed a
         // full window height down when motion is off.
-        if (round.Failed) planeY += Ui.Motion
+        if (round.Failed) figureY += Ui.Motion
             ? (float)(480 * Math.Pow(Math.Max(0, Now - round.FailureAt), 2)) : h;
         // Drawing stops once the figure is more than 120 px below the window.
-        if (planeY < h + 120) using (var fur = new SolidBrush(Color.FromArgb(163, 111, 77)))
-        using (var progress = new SolidBrush(Color.FromArgb(249, 207, 159)))
+        if (figureY < h + 120) using (var fur = new SolidBrush(Color.FromArgb(163, 111, 77)))
+        using (var paleFur = new SolidBrush(Color.FromArgb(249, 207, 159)))
         using (var pen = new Pen(Color.FromArgb(163, 111, 77), 10)) {
-            g.DrawLine(pen, planeX - 15, planeY + 24, planeX, planeY - 20);
-            g.DrawLine(pen, planeX + 18, planeY + 24, planeX + 29, planeY + 42);
-            g.DrawLine(pen, planeX - 10, planeY + 66, planeX - 25, planeY + 83);
-            g.DrawLine(pen, planeX + 13, planeY + 66, planeX + 28, planeY + 83);
-            g.DrawArc(pen, planeX - 68, planeY + 23, 65, 55, 25, 270);
-            g.FillEllipse(fur, planeX - 22, planeY + 20, 48, 55);
-            g.FillEllipse(progress, planeX - 10, planeY + 32, 25, 31);
-            g.FillEllipse(fur, planeX - 40, planeY - 25, 22, 26);
-            g.FillEllipse(fur, planeX + 21, planeY - 25, 22, 26);
-            g.FillEllipse(fur, planeX - 29, planeY - 37, 65, 63);
-            g.FillEllipse(progress, planeX - 21, planeY - 26, 49, 45);
-            g.FillEllipse(Brushes.MidnightBlue, planeX - 11, planeY - 11, 5, 7);
-            g.FillEllipse(Brushes.MidnightBlue, planeX + 11, planeY - 11, 5, 7);
-            g.DrawArc(Pens.SaddleBrown, planeX - 7, planeY, 23, 10, 0, 180);
+            g.DrawLine(pen, figureX - 15, figureY + 24, figureX, figureY - 20);
+            g.DrawLine(pen, figureX + 18, figureY + 24, figureX + 29, figureY + 42);
+            g.DrawLine(pen, figureX - 10, figureY + 66, figureX - 25, figureY + 83);
+            g.DrawLine(pen, figureX + 13, figureY + 66, figureX + 28, figureY + 83);
+            g.DrawArc(pen, figureX - 68, figureY + 23, 65, 55, 25, 270);
+            g.FillEllipse(fur, figureX - 22, figureY + 20, 48, 55);
+            g.FillEllipse(paleFur, figureX - 10, figureY + 32, 25, 31);
+            g.FillEllipse(fur, figureX - 40, figureY - 25, 22, 26);
+            g.FillEllipse(fur, figureX + 21, figureY - 25, 22, 26);
+            g.FillEllipse(fur, figureX - 29, figureY - 37, 65, 63);
+            g.FillEllipse(paleFur, figureX - 21, figureY - 26, 49, 45);
+            g.FillEllipse(Brushes.MidnightBlue, figureX - 11, figureY - 11, 5, 7);
+            g.FillEllipse(Brushes.MidnightBlue, figureX + 11, figureY - 11, 5, 7);
+            g.DrawArc(Pens.SaddleBrown, figureX - 7, figureY, 23, 10, 0, 180);
         }
         if (ready && !round.Failed && !round.Won && !round.Untimed) {
             // The bar shrinks with the letter time left; with 5 s per letter and 1 s left, the

@@ -66,11 +66,10 @@ public static class BengaliKeys
         // match inside the loop.
         if (ch == ' ') return Tuple.Create(Keys.Space, "Space");
         string s = ch.ToString();
-        var rows = Rows.SelectMany(r => r);
         // Within each key the unshifted legend is checked before the shifted one, and earlier keys
         // win, so a character on two keys resolves to the first. Labels always use the uppercased
         // English legend, e.g. '১' gives "1".
-        foreach (var k in rows.Where(k => k.Printable))
+        foreach (var k in Rows.SelectMany(r => r).Where(k => k.Printable))
         {
             if ((bn ? k.Bn : k.En) == s) return Tuple.Create(k.Code, k.En.ToUpperInvariant());
             if ((bn ? k.ShiftBn : k.ShiftEn) == s) return Tuple.Create(k.Code, "Shift + " + k.En.ToUpperInvariant());

@@ -51,20 +51,18 @@ internal class LessonResultView : Form, IMessageFilter
     /// </summary>
     private string Comparison(int wpm, int accuracy)
     {
-        // bn is true when the language is "en", and each ternary below then picks its first,
-        // English text.
-        bool bn = Ui.Language == "en";
+        bool english = Ui.Language == "en";
         string label = resultSpeedTest
-            ? (bn ? "Previous test of the same duration" : "একই সময়সীমার আগের পরীক্ষা")
-            : (bn ? "Previous best for this lesson" : "এই পাঠে পূর্বের সেরা");
+            ? (english ? "Previous test of the same duration" : "একই সময়সীমার আগের পরীক্ষা")
+            : (english ? "Previous best for this lesson" : "এই পাঠে পূর্বের সেরা");
         int wpmChange = wpm - resultPriorWpm.Value;
         string text = label + ": " + resultPriorWpm.Value + " WPM · " + (wpmChange > 0 ? "+" : "") + wpmChange + " WPM";
         if (!resultPriorAccuracy.HasValue) return text;
         int accuracyChange = accuracy - resultPriorAccuracy.Value;
-        return text + (bn ? " · Previous accuracy " : " · আগের নির্ভুলতা ")
+        return text + (english ? " · Previous accuracy " : " · আগের নির্ভুলতা ")
             + resultPriorAccuracy.Value + "% · "
             + (accuracyChange >= 0 ? "+" : "") + accuracyChange
-            + (bn ? " pp" : " শতাংশ পয়েন্ট");
+            + (english ? " pp" : " শতাংশ পয়েন্ট");
     }
 
     /// <summary>
@@ -260,15 +258,15 @@ internal class LessonResultView : Form, IMessageFilter
     public void ApplyServerResult(Result result)
     {
         if (IsDisposed || result == null) return;
-        bool bn = Ui.Language == "en";
+        bool english = Ui.Language == "en";
         if (resultMetricLabel != null)
-            resultMetricLabel.Text = result.wpm + " WPM    " + result.accuracy + (bn ? "% accuracy    " : "% সঠিক    ") + result.errors + (bn ? " errors" : " ভুল");
+            resultMetricLabel.Text = result.wpm + " WPM    " + result.accuracy + (english ? "% accuracy    " : "% সঠিক    ") + result.errors + (english ? " errors" : " ভুল");
         if (resultTimeLabel != null)
-            resultTimeLabel.Text = (bn ? "Time " : "সময় ") + TimeSpan.FromSeconds(Math.Max(0, result.seconds)).ToString(@"mm\:ss") + (bn ? " · server-recomputed" : " · সার্ভারে পুনর্গণিত");
+            resultTimeLabel.Text = (english ? "Time " : "সময় ") + TimeSpan.FromSeconds(Math.Max(0, result.seconds)).ToString(@"mm\:ss") + (english ? " · server-recomputed" : " · সার্ভারে পুনর্গণিত");
         if (resultStarsLabel != null)
             resultStarsLabel.Text = new string('★', Math.Max(0, Math.Min(5, result.stars))) + new string('☆', 5 - Math.Max(0, Math.Min(5, result.stars)));
         if (resultGoalLabel != null)
-            resultGoalLabel.Text = result.passed ? (bn ? "This attempt met the goal." : "এই চেষ্টায় লক্ষ্য পূরণ হয়েছে।") : (bn ? "Build accuracy first, then increase speed gradually." : "আগে নির্ভুলতা বাড়াও, তারপর ধীরে ধীরে গতি বাড়াও।");
+            resultGoalLabel.Text = result.passed ? (english ? "This attempt met the goal." : "এই চেষ্টায় লক্ষ্য পূরণ হয়েছে।") : (english ? "Build accuracy first, then increase speed gradually." : "আগে নির্ভুলতা বাড়াও, তারপর ধীরে ধীরে গতি বাড়াও।");
         if (resultComparisonLabel != null && resultPriorWpm.HasValue)
             resultComparisonLabel.Text = Comparison(result.wpm, result.accuracy);
     }

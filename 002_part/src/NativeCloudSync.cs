@@ -92,7 +92,7 @@ public sealed class NativeCloudSync : IDisposable {
     /// key therefore never contains a path separator or a dot.
     /// </summary>
     public static bool ValidKey(string value) { return Regex.IsMatch(value ?? "", "^[A-Za-z0-9_-]{43}$"); }
-    static void ValidLink(CloudLink value) {
+    static void ValidateLink(CloudLink value) {
         // The token must be 43 to 256 URL-safe characters, the email must be non-blank, contain
         // "@" and be at most 254 characters, and expiresAt must be positive.
         if (value == null || !ValidKey(value.accountKey) || !Regex.IsMatch(value.token ?? "", "^[A-Za-z0-9_-]{43,256}$") || string.IsNullOrWhiteSpace(value.email) || value.email.Length > 254 || !value.email.Contains("@") || value.expiresAt < 1) throw new CloudSyncException("The account response could not be verified.", 0);
@@ -114,7 +114,7 @@ public sealed class NativeCloudSync : IDisposable {
     }
     /// <summary>
     /// Any failure is swallowed and reported as no link: a missing file, a file over 16 KiB, data
-    /// protected for another user, malformed JSON, or fields failing ValidLink.
+    /// protected for another user, malformed JSON, or fields failing ValidateLink.
     /// </summary>
     public CloudLink LoadSaved() {
         lock (gate) {
@@ -127,7 +127,7 @@ public sealed class NativeCloudSync : IDisposable {
                 CloudLink value = Json().Deserialize<CloudLink>(Encoding.UTF8.GetString(decrypted));
                 // Wipes the decrypted plaintext buffer once it has been parsed.
                 Array.Clear(decrypted, 0, decrypted.Length);
-                ValidLink(value);
+                ValidateLink(value);
                 link = value;
                 // Bumps generation so operations captured before the reload fail CheckGeneration.
                 generation++;
@@ -141,7 +141,7 @@ public sealed class NativeCloudSync : IDisposable {
     /// so this older poll result is discarded.
     /// </summary>
     void StoreLink(CloudLink value, long attempt) {
-        ValidLink(value);
+        ValidateLink(value);
         if (value.Expired) throw new CloudSyncException("This sign-in expired. Start again.", 401);
         byte[] bytes;
         lock (gate) {
@@ -484,7 +484,7 @@ public sealed class NativeCloudSync : IDisposable {
         CloudAssessmentProof proof = await AssessmentRequest<CloudAssessmentProof>("begin", payload, cancellation).ConfigureAwait(false);
         // The attempt id and challenge must be 64-hex, expiry must lie within the next 8000
         // seconds, and the metric version must equal "grapheme-v1".
-        if (proof == null || !Regex.IsMatch(proof.attemptId ?? "", "^[a-f0-9]{64}$") || !Regex.IsMatch(proof.challenge ?? "", "^[a-f0-9]{64}$") || proof.expiresAt <= UnixNow() || proof.expiresAt > UnixNow() + 8000 || proof.metricVersion != "grapheme-v1") throw new CloudSyncException("Online practice proof could not be verified.", 0);
+        if (proof == null || !Regex.IsMatch(proof.attemptId ?? "", "^[a-f0-9]{64}$") || !Regex.IsMatch(proof.challenge ?? "", "^[a-f0-9]{64}$") || proof.expiresAt <= UnixNow() || proof.expiresAt > UnixNow() + 8000 || proof.metricVersion != TypingAssessment.Version) throw new CloudSyncException("Online practice proof could not be verified.", 0);
         if (expectedText != null) {
             // Computes a lowercase hex SHA-256 of the normalized expected text in UTF-8, which
             // must equal the server's targetHash.

@@ -49,7 +49,7 @@ public class TypingMetrics {
     /// checked anywhere in this class.
     /// </summary>
     public bool eligible{get{return sufficientSample;}}
-    public int minimumSample {get{return 25;}}
-    public double minimumSeconds {get{return 10.0;}}
-    public string metricVersion {get{return "grapheme-v1";}}
+    public int minimumSample {get{return TypingAssessment.MinimumSample;}}
+    public double minimumSeconds {get{return TypingAssessment.MinimumSeconds;}}
+    public string metricVersion {get{return TypingAssessment.Version;}}
 }

@@ -54,8 +54,8 @@ public partial class Studio : Form {
         errors.Text = mistakes + " ভুল";
         // Speed tests count down, others count up: with a 60 s test at 75.4 s elapsed the
         // remainder clamps to 0 and shows "0:00", while a lesson at 125.7 s shows "2:05".
-        double elapsedSeconds = speedTesting ? Math.Max(0, testSeconds - watch.Elapsed.TotalSeconds) : watch.Elapsed.TotalSeconds;
-        time.Text = ((int)elapsedSeconds / 60) + ":" + ((int)elapsedSeconds % 60).ToString("00");
+        double clockSeconds = speedTesting ? Math.Max(0, testSeconds - watch.Elapsed.TotalSeconds) : watch.Elapsed.TotalSeconds;
+        time.Text = ((int)clockSeconds / 60) + ":" + ((int)clockSeconds % 60).ToString("00");
         // finishingTest lets only one Finish be queued even though later ticks still see the
         // expired clock. The captured session id makes the queued call do nothing if a restart
         // changed practiceSessionId in the meantime.
@@ -94,14 +94,14 @@ public partial class Studio : Form {
         // The checks run in order: an insufficient sample first, then a pass, otherwise the retry
         // message.
         feedback.Text = !metrics.sufficientSample ? LX("মূল্যায়নের জন্য যথেষ্ট টাইপ করা হয়নি।", "Not enough typing for an evaluation.") : passed ? "✓ " + wpm + " WPM · " + acc + "%" : LX("শেষ হয়েছে। নির্ভুলতা বাড়িয়ে আবার চেষ্টা করো।", "Finished. Build accuracy and try again.");
-        feedback.ForeColor = passed ? mint : purple;
+        feedback.ForeColor = passed ? mint : teal;
         // done is already true here, so the refresh shows the final numbers and cannot queue
         // another Finish.
         UpdateMetrics();
         // Finds the "next" button by name anywhere under content and highlights it when present.
         Control[] controls = content.Controls.Find("next", true);
         if (controls.Length > 0) {
-            Control b = controls[0]; b.Enabled = true; b.BackColor = purple; b.ForeColor = Color.White;
+            Control b = controls[0]; b.Enabled = true; b.BackColor = teal; b.ForeColor = Color.White;
         }
         // The dialog is queued so Finish returns first. Testing mode never shows it, and a restart
         // that changed the session id drops it.
@@ -137,7 +137,7 @@ public partial class Studio : Form {
         int suffix = 0; while (suffix < before.Length - start && suffix < after.Length - start && before[before.Length - 1 - suffix] == after[after.Length - 1 - suffix]) suffix++;
         for (int i = start; i < after.Length - suffix && i < current.text.Length; i++) {
             if (after[i] != current.text[i] && !char.IsWhiteSpace(current.text[i])) {
-                var main = current.text[i]; if (!weakKeys.ContainsKey(main)) weakKeys[main] = 0; weakKeys[main]++;
+                var expected = current.text[i]; if (!weakKeys.ContainsKey(expected)) weakKeys[expected] = 0; weakKeys[expected]++;
             }
         }
     }
@@ -226,18 +226,18 @@ public partial class Studio : Form {
         p.Controls.Add(Button("অগ্রগতির ব্যাকআপ", () => { using (var d = new SaveFileDialog { Filter = "JSON|*.json", FileName = "Typovelle-progress.json" }) if (d.ShowDialog() == DialogResult.OK) File.WriteAllText(d.FileName, json.Serialize(results), Encoding.UTF8); }, 240));
         // Restore replaces results outright instead of merging, then saves. Any read failure asks
         // the user to pick a valid file.
-        p.Controls.Add(Button("ব্যাকআপ ফিরিয়ে আনো", () => { using (var d = new OpenFileDialog { Filter = "JSON|*.json" }) if (d.ShowDialog() == DialogResult.OK) { try { var loaded = ProgressStore.Read(d.FileName); results = loaded; Save(); MessageBox.Show(Ui.Text("ব্যাকআপ ফিরিয়ে আনা হয়েছে।")); } catch { MessageBox.Show(Ui.Text("সঠিক ব্যাকআপ ফাইল নির্বাচন করো।")); } } }, 240));
+        p.Controls.Add(Button("ব্যাকআপ ফিরিয়ে আনো", () => { using (var d = new OpenFileDialog { Filter = "JSON|*.json" }) if (d.ShowDialog() == DialogResult.OK) { try { results = ProgressStore.Read(d.FileName); Save(); MessageBox.Show(Ui.Text("ব্যাকআপ ফিরিয়ে আনা হয়েছে।")); } catch { MessageBox.Show(Ui.Text("সঠিক ব্যাকআপ ফাইল নির্বাচন করো।")); } } }, 240));
     }
     public static MemoryStream Wave(bool bad) {
-        // Writes a 16-bit mono PCM WAV header and then samples. Despite its name, seconds holds a
-        // sample count: 2866 for the error sound and 1212 for a normal key. The fixed seed makes
+        // Writes a 16-bit mono PCM WAV header and then samples. The
+        // sample count is 2866 for the error sound and 1212 for a normal key. The fixed seed makes
         // every call produce the same noise.
-        const int rate=22050; int seconds=(int)(rate*(bad?.13:.055)); var ms=new MemoryStream(); var bw=new BinaryWriter(ms); bw.Write(Encoding.ASCII.GetBytes("RIFF")); bw.Write(36+seconds*2); bw.Write(Encoding.ASCII.GetBytes("WAVEfmt ")); bw.Write(16); bw.Write((short)1); bw.Write((short)1); bw.Write(rate); bw.Write(rate*2); bw.Write((short)2); bw.Write((short)16); bw.Write(Encoding.ASCII.GetBytes("data")); bw.Write(seconds*2); var rnd=new Random(21); double state=0;
+        const int rate=22050; int samples=(int)(rate*(bad?.13:.055)); var ms=new MemoryStream(); var bw=new BinaryWriter(ms); bw.Write(Encoding.ASCII.GetBytes("RIFF")); bw.Write(36+samples*2); bw.Write(Encoding.ASCII.GetBytes("WAVEfmt ")); bw.Write(16); bw.Write((short)1); bw.Write((short)1); bw.Write(rate); bw.Write(rate*2); bw.Write((short)2); bw.Write((short)16); bw.Write(Encoding.ASCII.GetBytes("data")); bw.Write(samples*2); var rnd=new Random(21); double state=0;
         // state is a one-pole low-pass, so noise-state keeps the high frequencies. A wrong key
         // gives decaying 220 and 330 Hz tones, and a normal key gives a sharp noise click with a
         // second burst after 22 ms. Samples are scaled and clamped to short, and the position is
         // reset so callers read from the start.
-        for(int n=0;n<seconds;n++){ double t=(double)n/rate; double noise=rnd.NextDouble()*2-1; state += .22*(noise-state); double sample = bad ? (Math.Sin(2*Math.PI*220*t)+.3*Math.Sin(2*Math.PI*330*t))*Math.Exp(-t*24) : (.74*(noise-state)+.20*Math.Sin(2*Math.PI*680*t))*Math.Exp(-t*175)+(t<.022?0:.22*(noise-state)*Math.Exp(-(t-.022)*220)); bw.Write((short)Math.Max(-32768,Math.Min(32767,sample*14500)));} ms.Position=0;return ms; }
+        for(int n=0;n<samples;n++){ double t=(double)n/rate; double noise=rnd.NextDouble()*2-1; state += .22*(noise-state); double sample = bad ? (Math.Sin(2*Math.PI*220*t)+.3*Math.Sin(2*Math.PI*330*t))*Math.Exp(-t*24) : (.74*(noise-state)+.20*Math.Sin(2*Math.PI*680*t))*Math.Exp(-t*175)+(t<.022?0:.22*(noise-state)*Math.Exp(-(t-.022)*220)); bw.Write((short)Math.Max(-32768,Math.Min(32767,sample*14500)));} ms.Position=0;return ms; }
     void ReadLesson() {
         // KeyPreview lets the form see Escape before the text box does.
         if(current==null)return; using(var reader=new Form{Text=current.title+" · "+current.source,WindowState=FormWindowState.Maximized,BackColor=bg,ForeColor=ink,KeyPreview=true}){
@@ -255,12 +255,12 @@ public partial class Studio : Form {
         // Entries without a local file are skipped. Opening prefers a Previews folder named after
         // the file without its extension and shows it in SheetReader, otherwise the file opens
         // through the shell. Any error is shown as a message.
-        string dir=Path.Combine(AppDomain.CurrentDomain.BaseDirectory,"Sources"); string manifest=Path.Combine(dir,"manifest.json"); if(!File.Exists(manifest))return; foreach(var item in json.Deserialize<List<Source>>(File.ReadAllText(manifest,Encoding.UTF8))){ if(!string.IsNullOrEmpty(item.local)){ string file=Path.Combine(dir,item.local); p.Controls.Add(Label(item.name+" · "+item.pages+" পৃষ্ঠা",12,purple)); p.Controls.Add(Button("মূল শিট খুলুন",delegate{try{string preview=Path.Combine(dir,"Previews",Path.GetFileNameWithoutExtension(item.local)); if(Directory.Exists(preview)){using(var reader=new SheetReader(item.name,preview))reader.ShowDialog(this);}else Process.Start(new ProcessStartInfo(file){UseShellExecute=true});}catch(Exception err){MessageBox.Show(err.Message);}},180)); }}
+        string dir=Path.Combine(AppDomain.CurrentDomain.BaseDirectory,"Sources"); string manifest=Path.Combine(dir,"manifest.json"); if(!File.Exists(manifest))return; foreach(var item in json.Deserialize<List<Source>>(File.ReadAllText(manifest,Encoding.UTF8))){ if(!string.IsNullOrEmpty(item.local)){ string file=Path.Combine(dir,item.local); p.Controls.Add(Label(item.name+" · "+item.pages+" পৃষ্ঠা",12,teal)); p.Controls.Add(Button("মূল শিট খুলুন",delegate{try{string preview=Path.Combine(dir,"Previews",Path.GetFileNameWithoutExtension(item.local)); if(Directory.Exists(preview)){using(var reader=new SheetReader(item.name,preview))reader.ShowDialog(this);}else Process.Start(new ProcessStartInfo(file){UseShellExecute=true});}catch(Exception err){MessageBox.Show(err.Message);}},180)); }}
         p.Controls.Add(Label("অনুশীলনে সংবাদ/উদাহরণের ভাষা সম্পাদিত হয়েছে। এগুলো বর্তমান ঘটনার যাচাইকৃত খবর নয়।",11,muted)); }
     /// <summary>
     /// With no checkpoint given, the 1-based position of the last lesson that has a result is
     /// rounded up to a multiple of 5, kept between 5 and the course length: 7 gives 10. The game
     /// text joins the up to five lessons that end at the checkpoint, so 10 gives lessons 6 to 10.
     /// </summary>
-    void Game(int checkpoint = 0) {Lesson[] source=courses[mode]; if(checkpoint==0){int cc=0;for(int ii=0;ii<source.Length;ii++)if(results.ContainsKey(source[ii].id))cc=ii+1;checkpoint=Math.Max(5,Math.Min(source.Length,((cc+4)/5)*5));}checkpoint=Math.Max(1,Math.Min(source.Length,checkpoint));string text=String.Concat(source.Skip(Math.Max(0,checkpoint-5)).Take(Math.Min(5,checkpoint)).Select(l=>l.text)); using(var game=new BalloonGame(mode=="unicode",text,checkpoint)) game.ShowDialog(this); }
+    void Game(int checkpoint = 0) {Lesson[] source=courses[mode]; if(checkpoint==0){int reached=0;for(int i=0;i<source.Length;i++)if(results.ContainsKey(source[i].id))reached=i+1;checkpoint=Math.Max(5,Math.Min(source.Length,((reached+4)/5)*5));}checkpoint=Math.Max(1,Math.Min(source.Length,checkpoint));string text=String.Concat(source.Skip(Math.Max(0,checkpoint-5)).Take(Math.Min(5,checkpoint)).Select(l=>l.text)); using(var game=new BalloonGame(mode=="unicode",text,checkpoint)) game.ShowDialog(this); }
 }

@@ -24,9 +24,9 @@ public partial class Studio : Form {
     /// directory.
     /// </summary>
     private static string AuditFolder() {
-        string baseDirectory = Environment.CurrentDirectory;
-        if (File.Exists(Path.Combine(baseDirectory, "PROJECT_MEMORY.md")))
-            return Path.Combine(baseDirectory, "work", "audit-2026-10-27");
+        string currentDirectory = Environment.CurrentDirectory;
+        if (File.Exists(Path.Combine(currentDirectory, "PROJECT_MEMORY.md")))
+            return Path.Combine(currentDirectory, "work", "audit-2026-10-27");
         DirectoryInfo parent = Directory.GetParent(AppDomain.CurrentDomain.BaseDirectory);
         if (parent != null && parent.Parent != null && File.Exists(Path.Combine(parent.Parent.FullName, "PROJECT_MEMORY.md")))
             return Path.Combine(parent.Parent.FullName, "work", "audit-2026-10-27");

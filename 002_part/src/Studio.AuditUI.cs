@@ -86,7 +86,7 @@ public partial class Studio: Form {
 					int keyboardWidth = studio.keyboard.Width;
 					AuditRequire(keyboardWidth >= studio.content.ClientSize.Width - 10 && studio.keyboard.Height >= 200 && AuditInside(studio.keyboard, studio.content), "Desktop keyboard is clipped/narrow at " + viewport);
 					AuditRequire(!Descendants(studio.content).OfType<LessonScenePanel>().Any(scene => scene.HasScene), "Cancelled lesson photos returned");
-					var focusPassage = (FocusPassage)studio.passage;
+					var focusPassage = studio.passage;
 					AuditRequire(focusPassage.CompletedCells().Count == 0 && !focusPassage.UnderlineBounds().IsEmpty, "Source is pre-highlighted or lacks next-character underline");
 					string expected = studio.current.text;
 					// Setting Text fires the entry's change handling, so the first character must
@@ -153,7 +153,7 @@ public partial class Studio: Form {
 				foreach (string language in new[] { "unicode", "english", "unicode", "english" }) {
 					studio.mode = language; var watch = Stopwatch.StartNew(); studio.Library(); AuditPump(30); watch.Stop();
 					var tiles = AuditLessonTiles(studio);
-					AuditRequire(tiles.Length > 0 && tiles.Length <= 40 && tiles.All(tile => ((string)tile.Tag).StartsWith(language + "-")), "Language catalog is blank/unbounded/mixed: " + language);
+					AuditRequire(tiles.Length > 0 && tiles.Length <= CatalogPageSize && tiles.All(tile => ((string)tile.Tag).StartsWith(language + "-")), "Language catalog is blank/unbounded/mixed: " + language);
 					evidence.Add(new { action = "catalog", language, viewport = studio.ClientSize.ToString(), elapsedMs = watch.Elapsed.TotalMilliseconds, renderedLessonTiles = tiles.Length, renderedCourseAndGameTiles = Descendants(studio.content).OfType<CourseTile>().Count(), descendantControls = Descendants(studio.content).Count() });
 				}
 				foreach (string language in new[] { "english", "unicode" }) {
@@ -178,7 +178,7 @@ public partial class Studio: Form {
 				studio.catalogQuery = ""; studio.AllLibrary();
 				// With an empty query the combined list covers 1200 lessons, yet exactly one
 				// 40-tile page is expected.
-				AuditRequire(AuditLessonTiles(studio).Length == 40, "Combined catalog must be paged, not materialize1200 controls");
+				AuditRequire(AuditLessonTiles(studio).Length == CatalogPageSize, "Combined catalog must be paged, not materialize1200 controls");
 				passes.Add("Repeated Bengali/English catalogs populated; <=40 lesson tiles per page; actual search textbox600 reaches final lessons in both languages; combined search preserves language identity");
 				studio.mode = "english"; studio.LearningIntroduction();
 				// Onboarding is expected to show two GroupBoxes and a skip button.

@@ -115,7 +115,7 @@ public partial class Studio : Form
             // This guest file is compared again once the account checks end, to prove that sync never
             // touches guest progress.
             File.WriteAllText(progress, "{\"isolated-guest\":true}");
-            string guestAfter = File.ReadAllText(progress);
+            string guestBefore = File.ReadAllText(progress);
             var transport = new CloudVerificationTransport();
             using (var sync = new NativeCloudSync(directory, transport.Send))
             {
@@ -157,8 +157,7 @@ public partial class Studio : Form
                 var local = new Dictionary<string, Result>();
                 local["english-1"] = CloudResult(25, true);
                 local["english-2"] = CloudResult(28, true);
-                Dictionary<string, Result> original = local;
-                string originalDate = original["english-2"].date;
+                string originalDate = local["english-2"].date;
                 var localHistory = Enumerable.Range(0, 205).Select(n => new PracticeSession
                 {
                     id = "synthetic-session-" + n.ToString("0000"),
@@ -258,7 +257,7 @@ public partial class Studio : Form
             }
             // This check runs after the engine is disposed and compares against the text saved before
             // any account work.
-            CloudAssert(File.ReadAllText(progress) == guestAfter, "Guest progress was changed by account sync");
+            CloudAssert(File.ReadAllText(progress) == guestBefore, "Guest progress was changed by account sync");
 
             var unsafeTransport = new CloudVerificationTransport();
             // UnsafeAuthorize makes the transport offer a browser destination that BeginLoginAsync

@@ -56,29 +56,28 @@ public partial class Studio : Form {
         languageRow.Controls.Add(Button("বাংলা Unicode", ()=>{mode="unicode";CoachDashboard();},180));
         languageRow.Controls.Add(Button("English",()=>{mode="english";CoachDashboard();},180));
         page.Controls.Add(languageRow);
-        var current = rows.Where(s=>s.language==mode).ToList();
-        DateTime localNow = DateTime.UtcNow;
-        DateTime today = PracticeStore.Day(localNow.ToString("o"));
+        var modeHistory = rows.Where(s=>s.language==mode).ToList();
+        DateTime today = PracticeStore.Day(DateTime.UtcNow.ToString("o"));
         // Minutes practised today come from activeSeconds, counting only sessions whose date falls
         // on the same day as now.
-        double todayMinutes = current.Where(s=>PracticeStore.Day(s.date)==today).Sum(s=>s.activeSeconds)/60;
+        double todayMinutes = modeHistory.Where(s=>PracticeStore.Day(s.date)==today).Sum(s=>s.activeSeconds)/60;
         // Distinct practice days, so several sessions on one day count once for streaks.
-        var daySet = new HashSet<DateTime>(current.Select(s=>PracticeStore.Day(s.date)));
+        var daySet = new HashSet<DateTime>(modeHistory.Select(s=>PracticeStore.Day(s.date)));
         int streak = 0;
         // Counts back from today, or from yesterday when nothing is logged yet today, so the
         // streak holds until today's practice. Days {Mon, Tue} with today Wed and no session give
         // 2.
         for(DateTime day = daySet.Contains(today)?today:today.AddDays(-1); daySet.Contains(day); day=day.AddDays(-1)) streak++;
-        int best=0,run=0; DateTime? previous=null;
+        int bestStreak=0,run=0; DateTime? previousDay=null;
         foreach(DateTime day in daySet.OrderBy(d=>d)) {
             // A gap of more than one day resets the run to 1; sorted days Mon, Tue, Thu give a
             // best of 2.
-            run = previous.HasValue && (day-previous.Value).TotalDays==1 ? run+1 : 1;
-            best = Math.Max(best,run); previous = day;
+            run = previousDay.HasValue && (day-previousDay.Value).TotalDays==1 ? run+1 : 1;
+            bestStreak = Math.Max(bestStreak,run); previousDay = day;
         }
         // True when any single day's sessions total at least 600 active seconds; this drives the
         // ten-minute badge.
-        bool tenMinDay = current.GroupBy(s=>PracticeStore.Day(s.date)).Any(g=>g.Sum(s=>s.activeSeconds)>=600);
+        bool tenMinDay = modeHistory.GroupBy(s=>PracticeStore.Day(s.date)).Any(g=>g.Sum(s=>s.activeSeconds)>=600);
         var lessonCard = CoachCard(width);
         lessonCard.Controls.Add(Label("আজকের অনুশীলন",22,mint));
         // Whole minutes are shown against the 10-minute target, floored so 9.9 shows as 9.
@@ -89,9 +88,9 @@ public partial class Studio : Form {
         // Weekly progress section
         var chartCard = CoachCard(width);
         chartCard.Controls.Add(Label("গত সাত দিনের অগ্রগতি",19,null));
-        chartCard.Controls.Add(new ProgressChart(current,Math.Max(570,width-50)));
+        chartCard.Controls.Add(new ProgressChart(modeHistory,Math.Max(570,width-50)));
         // The chart is still added for an empty list, and this hint explains the blank chart.
-        if (current.Count==0) chartCard.Controls.Add(Label("প্রথম অনুশীলনের পর তোমার গ্রাফ এখানে দেখা যাবে।",11,null));
+        if (modeHistory.Count==0) chartCard.Controls.Add(Label("প্রথম অনুশীলনের পর তোমার গ্রাফ এখানে দেখা যাবে।",11,null));
         page.Controls.Add(chartCard);
         var speedCard = CoachCard(width);
         speedCard.Controls.Add(Label("নিজের গতি যাচাই করো",19,null));
@@ -102,10 +101,10 @@ public partial class Studio : Form {
         foreach(int min in new [] {1,3,5}) { int duration=min*60; durations.Controls.Add(Button(min +" মিনিট",()=>StartSpeedTest(duration),150)); }
         speedCard.Controls.Add(durations);
         // Max throws on an empty sequence, so zero is used when there are no sessions.
-        int best2=current.Count==0?0:current.Max(s=>s.wpm);
-        speedCard.Controls.Add(Label("সেরা WPM: "+best2+" · পরীক্ষা: "+current.Count(s=>s.kind=="test"),15,mint));
+        int bestWpm=modeHistory.Count==0?0:modeHistory.Max(s=>s.wpm);
+        speedCard.Controls.Add(Label("সেরা WPM: "+bestWpm+" · পরীক্ষা: "+modeHistory.Count(s=>s.kind=="test"),15,mint));
         page.Controls.Add(speedCard);
-        var weak = AggregateWeak(current);
+        var weak = AggregateWeak(modeHistory);
         var reviewCard = CoachCard(width);
         reviewCard.Controls.Add(Label("যে অক্ষরে আরও চর্চা দরকার",19,null));
         if (weak.Count==0) reviewCard.Controls.Add(Label("অনুশীলনের ভুলগুলো দেখে এখানে পরামর্শ দেওয়া হবে।",11,null));
@@ -128,7 +127,7 @@ public partial class Studio : Form {
         // Entries in met line up with labels and symbols by index. The speed badge needs a test
         // outside the plan's drill scope with at least 25 WPM and 95% accuracy, the target shown
         // on the speed card.
-        bool[] met={current.Count>0,best>=3,tenMinDay,current.Any(s=>s.accuracy>=98),current.Any(s=>s.kind=="test" && s.scope!="drill" && s.wpm>=25 && s.accuracy>=95)};
+        bool[] met={modeHistory.Count>0,bestStreak>=3,tenMinDay,modeHistory.Any(s=>s.accuracy>=98),modeHistory.Any(s=>s.kind=="test" && s.scope!="drill" && s.wpm>=25 && s.accuracy>=95)};
         for(int i=0;i<5;i++) {
             var card=new Panel{Width=(width-90)/5,Height=150,Margin=new Padding(4),BackColor=met[i]?Color.FromArgb(255,241,199):Color.FromArgb(237,243,233), AccessibleName="badge-"+i};
             var sym=new Label{Text=symbols[i],Dock=DockStyle.Top,Height=76,TextAlign=ContentAlignment.MiddleCenter,ForeColor=met[i]?Color.FromArgb(135,95,27):mint,Font=new Font("Segoe UI",29,FontStyle.Bold)};
@@ -277,7 +276,7 @@ public partial class Studio : Form {
     string LessonTime(Lesson lesson) {
         // Takes up to nine of the most recent lesson speeds measured with grapheme-v1 and a
         // sufficient sample, sorted ascending for the median.
-        int[] speeds = History().Where(row=>row.language==mode && row.kind=="lesson" && row.metricVersion=="grapheme-v1" && row.sufficientSample==true && row.wpm>0).Reverse().Take(9).Select(row=>row.wpm).OrderBy(speed=>speed).ToArray();
+        int[] speeds = History().Where(row=>row.language==mode && row.kind=="lesson" && row.metricVersion==TypingAssessment.Version && row.sufficientSample==true && row.wpm>0).Reverse().Take(9).Select(row=>row.wpm).OrderBy(speed=>speed).ToArray();
         bool evidence = speeds.Length >= 5;
         // With five or more speeds the median is used: the two indices coincide for an odd count,
         // while six speeds average indices 2 and 3. Otherwise it uses the lesson target, or 8
@@ -285,10 +284,10 @@ public partial class Studio : Form {
         double modelledWpm = evidence ? (speeds[speeds.Length/2]+speeds[(speeds.Length-1)/2])/2.0 : Math.Max(6,lesson.target>0?lesson.target:8);
         // The value is minutes: graphemes divided by five per word times the modelled WPM, so 400
         // graphemes at 20 WPM gives 4.
-        double graphemesPerMinute = TypingAssessment.Graphemes(lesson.text).Length / (modelledWpm * 5);
+        double estimatedMinutes = TypingAssessment.Graphemes(lesson.text).Length / (modelledWpm * 5);
         // The range runs from 80% to 155% of that estimate, with minimums of 1 and 2; an estimate
         // of 4 gives 3–7.
-        return Math.Max(1,Math.Floor(graphemesPerMinute*0.8)) + "–" + Math.Max(2,Math.Ceiling(graphemesPerMinute*1.55)) + LX(" মিনিটের মতো", " min estimate") + (evidence ? LX(" (সাম্প্রতিক পাঠের গতি ধরে)", " (based on recent lessons)") : LX(" (পাঠের লক্ষ্য ধরে, সময় বদলাতে পারে)", " (based on the lesson goal, time may vary)"));
+        return Math.Max(1,Math.Floor(estimatedMinutes*0.8)) + "–" + Math.Max(2,Math.Ceiling(estimatedMinutes*1.55)) + LX(" মিনিটের মতো", " min estimate") + (evidence ? LX(" (সাম্প্রতিক পাঠের গতি ধরে)", " (based on recent lessons)") : LX(" (পাঠের লক্ষ্য ধরে, সময় বদলাতে পারে)", " (based on the lesson goal, time may vary)"));
     }
     int? ComparableLessonSpeed(Result result) {
         // Reviews and results without a content version have no comparable speed.

@@ -75,29 +75,29 @@ public partial class Studio : Form {
         // Two cards share the row after 22 for margins; a 1000-wide panel gives 489 each.
         int cardW = (panelW - 22) / 2;
 
-        var alpha0 = CoachCard(cardW); alpha0.Controls.Add(Label(LX("আজকের অনুশীলন", "Today's practice"), 20, mint));
-        alpha0.Controls.Add(Label(Math.Floor(minutesToday) + " / 10 " + LX("সক্রিয় মিনিট", "active minutes"), 15));
-        alpha0.Controls.Add(Label(LX("প্রথমে নির্ভুলতা, তারপর গতি। পূর্ণ পাঠ ও যথেষ্ট নমুনার পরীক্ষায় অর্জন হয়।", "Accuracy first, then speed. Complete lessons and sufficiently sampled tests earn achievements."), 11));
-        alpha0.Controls.Add(Primary(LX("আজকের পাঠ শুরু →", "Start today's practice →"), BeginDaily, Math.Min(330, cardW - 50))); cards.Controls.Add(alpha0, 0, 0);
-        var alpha = CoachCard(cardW); alpha.Controls.Add(Label(LX("সময়ভিত্তিক টাইপিং পরীক্ষা", "Timed typing tests"), 20));
+        var todayCard = CoachCard(cardW); todayCard.Controls.Add(Label(LX("আজকের অনুশীলন", "Today's practice"), 20, mint));
+        todayCard.Controls.Add(Label(Math.Floor(minutesToday) + " / 10 " + LX("সক্রিয় মিনিট", "active minutes"), 15));
+        todayCard.Controls.Add(Label(LX("প্রথমে নির্ভুলতা, তারপর গতি। পূর্ণ পাঠ ও যথেষ্ট নমুনার পরীক্ষায় অর্জন হয়।", "Accuracy first, then speed. Complete lessons and sufficiently sampled tests earn achievements."), 11));
+        todayCard.Controls.Add(Primary(LX("আজকের পাঠ শুরু →", "Start today's practice →"), BeginDaily, Math.Min(330, cardW - 50))); cards.Controls.Add(todayCard, 0, 0);
+        var testsCard = CoachCard(cardW); testsCard.Controls.Add(Label(LX("সময়ভিত্তিক টাইপিং পরীক্ষা", "Timed typing tests"), 20));
         var timed = new FlowLayoutPanel { Width = cardW - 45, Height = 48 };
         // Each button's lambda captures its own seconds, and the label divides by 60, giving 1, 3
         // and 5 min.
         foreach (int duration in new[] { 60, 180, 300 }) { int seconds = duration; timed.Controls.Add(Button((seconds / 60) + LX(" মিনিট", " min"), () => StartSpeedTest(seconds), 110)); }
-        alpha.Controls.Add(timed);
+        testsCard.Controls.Add(timed);
         // Only non-drill tests measured as grapheme-v1 count as full tests, both here and for the
         // 25 WPM achievement.
-        var fullTests = modeHistory.Where(s => s.kind == "test" && s.scope != "drill" && PracticeStore.Measurement(s) == "grapheme-v1").ToList();
+        var fullTests = modeHistory.Where(s => s.kind == "test" && s.scope != "drill" && PracticeStore.Measurement(s) == TypingAssessment.Version).ToList();
         // With no full test a hint is shown instead. Otherwise the best WPM is taken only over
         // tests whose duration is within one second of the last listed test, so a 60-second run is
         // never ranked against a 180-second one. The duration is shown in minutes, so 180 gives 3.
-        if (fullTests.Count == 0) alpha.Controls.Add(Label(LX("প্রথম সম্পূর্ণ পরীক্ষার পর তুলনা ও গ্রাফ দেখা যাবে।", "Complete a first test to unlock comparisons and a graph."), 11));
-        else { var latestTest = fullTests.Last(); var comparable = fullTests.Where(s => Math.Abs(PracticeStore.Duration(s) - PracticeStore.Duration(latestTest)) <= 1).ToList(); alpha.Controls.Add(Label(LX("একই সময়ের পরীক্ষায় সেরা: ", "Best for this duration: ") + comparable.Max(s => s.wpm) + " WPM", 15, mint)); alpha.Controls.Add(Label(LX("সময়সীমা ", "Duration ") + (PracticeStore.Duration(latestTest) / 60.0) + LX(" মিনিট", " min"), 11)); }
-        cards.Controls.Add(alpha, 1, 0);
+        if (fullTests.Count == 0) testsCard.Controls.Add(Label(LX("প্রথম সম্পূর্ণ পরীক্ষার পর তুলনা ও গ্রাফ দেখা যাবে।", "Complete a first test to unlock comparisons and a graph."), 11));
+        else { var latestTest = fullTests.Last(); var comparable = fullTests.Where(s => Math.Abs(PracticeStore.Duration(s) - PracticeStore.Duration(latestTest)) <= 1).ToList(); testsCard.Controls.Add(Label(LX("একই সময়ের পরীক্ষায় সেরা: ", "Best for this duration: ") + comparable.Max(s => s.wpm) + " WPM", 15, mint)); testsCard.Controls.Add(Label(LX("সময়সীমা ", "Duration ") + (PracticeStore.Duration(latestTest) / 60.0) + LX(" মিনিট", " min"), 11)); }
+        cards.Controls.Add(testsCard, 1, 0);
 
         // The chart receives all sessions of the mode, not only eligible ones; with none, a hint
         // stands in its place rather than an empty graph.
-        var sevenDayHistory = modeHistorySessions; var chart = CoachCard(cardW); chart.Controls.Add(Label(LX("গত সাত দিনের অগ্রগতি", "Your last seven days"), 19)); if (sevenDayHistory.Count == 0) chart.Controls.Add(Label(LX("প্রথম অনুশীলনের পর তোমার গ্রাফ এখানে দেখা যাবে।", "Your graph appears here after your first practice."), 11)); else chart.Controls.Add(new ProgressChart(sevenDayHistory, Math.Max(280, cardW - 50))); chart.Controls.Add(Label(LX("গতি একই সময়সীমার সম্পূর্ণ পরীক্ষা থেকে।", "Speed uses completed tests of the same duration."), 10)); cards.Controls.Add(chart, 0, 1);
+        var chart = CoachCard(cardW); chart.Controls.Add(Label(LX("গত সাত দিনের অগ্রগতি", "Your last seven days"), 19)); if (modeHistorySessions.Count == 0) chart.Controls.Add(Label(LX("প্রথম অনুশীলনের পর তোমার গ্রাফ এখানে দেখা যাবে।", "Your graph appears here after your first practice."), 11)); else chart.Controls.Add(new ProgressChart(modeHistorySessions, Math.Max(280, cardW - 50))); chart.Controls.Add(Label(LX("গতি একই সময়সীমার সম্পূর্ণ পরীক্ষা থেকে।", "Speed uses completed tests of the same duration."), 10)); cards.Controls.Add(chart, 0, 1);
         var weak = CoachCard(cardW); weak.Controls.Add(Label(LX("পরের চর্চা কী হবে?", "What should you practise next?"), 19));
         // Three messages: no eligible history, no weak letters found, or the six letters with the
         // highest counts, each shown through BengaliKeys.Legend.
@@ -164,7 +164,7 @@ public partial class Studio : Form {
         // Index 0 means all chapters and chapter g sits at index g + 1, labelled from its
         // zero-based start plus one to its end. A stored chapter is clamped to 0–8 before
         // selecting.
-        var chapterBox = new ComboBox { Name = "catalog-chapter", Width = 300, DropDownStyle = ComboBoxStyle.DropDownList }; chapterBox.Items.Add(LX("সব অধ্যায়", "All chapters")); for (int g = 0; g < ChapterStarts.Length; g++) chapterBox.Items.Add((ChapterStarts[g]+1)+"–"+ChapterEnds[g]+" · "+(Ui.Language == "en" ? ChapterEn[g] : ChapterBn[g])); chapterBox.SelectedIndex = Math.Max(0, Math.Min(8, catalogChapter)); searchBar.Controls.Add(chapterBox);
+        var chapterBox = new ComboBox { Name = "catalog-chapter", Width = 300, DropDownStyle = ComboBoxStyle.DropDownList }; chapterBox.Items.Add(LX("সব অধ্যায়", "All chapters")); for (int g = 0; g < ChapterStarts.Length; g++) chapterBox.Items.Add((ChapterStarts[g]+1)+"–"+ChapterEnds[g]+" · "+(Ui.Language == "en" ? ChapterEn[g] : ChapterBn[g])); chapterBox.SelectedIndex = Math.Max(0, Math.Min(ChapterStarts.Length, catalogChapter)); searchBar.Controls.Add(chapterBox);
         // The status strings map to indices 1–4 with everything else at 0; this mapping must match
         // the handler that writes catalogStatus back.
         var stateBox = new ComboBox { Name = "catalog-status", Width = 170, DropDownStyle = ComboBoxStyle.DropDownList }; stateBox.Items.AddRange(new object[] {LX("সব অবস্থা", "All statuses"), LX("নতুন", "New"), LX("চলছে", "In progress"), LX("সম্পন্ন", "Completed"), LX("বুকমার্ক করা", "Bookmarked")}); stateBox.SelectedIndex = catalogStatus == "new" ? 1 : catalogStatus == "progress" ? 2 : catalogStatus == "passed" ? 3 : catalogStatus == "bookmarks" ? 4 : 0; searchBar.Controls.Add(stateBox);

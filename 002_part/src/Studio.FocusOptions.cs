@@ -27,7 +27,7 @@ public partial class Studio : Form {
     /// </summary>
     static void VerifyNavigationUI() {
         string progressDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "TypeMasterBD", "Data");
-        string result = Path.Combine(progressDir, "lesson-navigation-verification.txt");
+        string reportFile = Path.Combine(progressDir, "lesson-navigation-verification.txt");
         Directory.CreateDirectory(progressDir);
         try {
             using (Studio form = new Studio(true)) {
@@ -78,9 +78,9 @@ public partial class Studio : Form {
             }
             // Both outcomes overwrite the same result file. A failure stores the full exception
             // text and sets exit code 1 so a caller can detect it.
-            File.WriteAllText(result, "PASS: unfinished next/previous and direct600 jump; no false completion; first boundary; Bengali Shift+J; source completion; result WPM comparison +4;12/600 course progress. Isolated test progress only.");
+            File.WriteAllText(reportFile, "PASS: unfinished next/previous and direct600 jump; no false completion; first boundary; Bengali Shift+J; source completion; result WPM comparison +4;12/600 course progress. Isolated test progress only.");
         } catch (Exception ex) {
-            File.WriteAllText(result, ex.ToString()); Environment.ExitCode = 1;
+            File.WriteAllText(reportFile, ex.ToString()); Environment.ExitCode = 1;
         }
     }
     /// <summary>
@@ -115,7 +115,7 @@ public partial class Studio : Form {
     }
     // Isolated WinForms proof for result metrics, black-normal/green/red source coloring, deterministic 10-second completion, freeze/reset, and Retry/Next. No lesson progress is saved.
     static void VerifyTypingUI() {
-        string result = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "typing-experience-verification.txt");
+        string reportFile = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "typing-experience-verification.txt");
         // The current theme is kept so the finally block can restore it even when a check throws
         // partway through the colour loop.
         string savedTheme = Ui.Theme;
@@ -236,29 +236,29 @@ public partial class Studio : Form {
             // Two in-memory wave streams, a click cue and an error cue, each feed their own
             // polyphonic player.
             using (MemoryStream click = Wave(false), error = Wave(true))
-            using (PolyphonicWave player = new PolyphonicWave(click), failure = new PolyphonicWave(error)) {
+            using (PolyphonicWave clickPlayer = new PolyphonicWave(click), errorPlayer = new PolyphonicWave(error)) {
                 // Native winmm device; no temporary file, platform service or real settings write.
-                player.Load(); failure.Load();
-                keyVoices = player.AvailableVoices; errorVoices = failure.AvailableVoices;
+                clickPlayer.Load(); errorPlayer.Load();
+                keyVoices = clickPlayer.AvailableVoices; errorVoices = errorPlayer.AvailableVoices;
                 if (keyVoices == 0 || errorVoices == 0) throw new Exception("Windows audio output is unavailable for playback verification");
                 Stopwatch watch = Stopwatch.StartNew();
                 // Six rapid plays per player must all be submitted with no busy drops and return
                 // within 250 ms, so cues overlap instead of waiting.
-                for (int i = 0; i < 6; i++) { player.Play(); failure.Play(); }
-                if (player.Submitted != 6 || failure.Submitted != 6 || player.BusyDrops != 0 || failure.BusyDrops != 0)
+                for (int i = 0; i < 6; i++) { clickPlayer.Play(); errorPlayer.Play(); }
+                if (clickPlayer.Submitted != 6 || errorPlayer.Submitted != 6 || clickPlayer.BusyDrops != 0 || errorPlayer.BusyDrops != 0)
                     throw new Exception("Overlapping keys/error voices were dropped");
                 if (watch.Elapsed.TotalMilliseconds > 250.0) throw new Exception("Keystroke playback blocked the UI");
-                submitted = player.Submitted + failure.Submitted;
+                submitted = clickPlayer.Submitted + errorPlayer.Submitted;
                 // After a 180 ms pause, one more play per player must be accepted and raise
                 // Submitted to 7, which shows that finished voices are reused.
-                System.Threading.Thread.Sleep(180); player.Play(); failure.Play();
-                if (player.Submitted != 7 || failure.Submitted != 7)
+                System.Threading.Thread.Sleep(180); clickPlayer.Play(); errorPlayer.Play();
+                if (clickPlayer.Submitted != 7 || errorPlayer.Submitted != 7)
                     throw new Exception("Completed audio voices were not reusable");
-                player.Stop(); failure.Stop();
+                clickPlayer.Stop(); errorPlayer.Stop();
             }
-            File.WriteAllText(result, "PASS: committed correct and incorrect attempts both finish at target length; clock/WPM freeze at last keystroke; evaluated correct attempts earn stars; insufficient failed attempts show no stars and honest WPM, accuracy, errors and elapsed time; retry-left/next-right actions reset/advance correctly without false passes; black untyped characters remain distinct from green correct and red errors in light/dark themes; provisional Bengali prefix and IME preedit are ignored until committed. Polyphonic WinMM playback submitted " + submitted + " overlapping cues (click voices=" + keyVoices + ", error voices=" + errorVoices + ") without drops or UI wait; buffers reusable and handles disposed. Synthetic test directories only; existing learner progress/settings not changed.");
+            File.WriteAllText(reportFile, "PASS: committed correct and incorrect attempts both finish at target length; clock/WPM freeze at last keystroke; evaluated correct attempts earn stars; insufficient failed attempts show no stars and honest WPM, accuracy, errors and elapsed time; retry-left/next-right actions reset/advance correctly without false passes; black untyped characters remain distinct from green correct and red errors in light/dark themes; provisional Bengali prefix and IME preedit are ignored until committed. Polyphonic WinMM playback submitted " + submitted + " overlapping cues (click voices=" + keyVoices + ", error voices=" + errorVoices + ") without drops or UI wait; buffers reusable and handles disposed. Synthetic test directories only; existing learner progress/settings not changed.");
         } catch (Exception ex) {
-            File.WriteAllText(result, ex.ToString());
+            File.WriteAllText(reportFile, ex.ToString());
             Environment.ExitCode = 1;
         } finally {
             Ui.Theme = savedTheme;
@@ -302,8 +302,8 @@ public partial class Studio : Form {
     }
 
     void ApplyFocusReading() {
-        // Returns without effect when passage is not a FocusPassage or is already disposed.
-        FocusPassage focus = passage as FocusPassage;
+        // Returns without effect when passage is null or already disposed.
+        FocusPassage focus = passage;
         if (focus == null || focus.IsDisposed) return;
         focus.FeedbackMarks = focusOptions.FeedbackMarks;
         focus.SetLineSpacing(focusOptions.LineSpacing);

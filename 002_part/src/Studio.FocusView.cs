@@ -130,10 +130,10 @@ public partial class Studio : Form {
 			objective.BringToFront();
 		}
 
-		FlowLayoutPanel colorStrip = new FlowLayoutPanel { Dock = DockStyle.Fill, FlowDirection = FlowDirection.TopDown, WrapContents = false, BackColor = Color.White, Padding = new Padding(24, 0, 24, 0), Margin = Padding.Empty };
-		focusGrid.Controls.Add(colorStrip, 0, 2);
+		FlowLayoutPanel promptStatsStrip = new FlowLayoutPanel { Dock = DockStyle.Fill, FlowDirection = FlowDirection.TopDown, WrapContents = false, BackColor = Color.White, Padding = new Padding(24, 0, 24, 0), Margin = Padding.Empty };
+		focusGrid.Controls.Add(promptStatsStrip, 0, 2);
 		FlowLayoutPanel promptRow = new FlowLayoutPanel { Width = 1100, Height = 46, WrapContents = false, Margin = Padding.Empty };
-		colorStrip.Controls.Add(promptRow);
+		promptStatsStrip.Controls.Add(promptRow);
 		keyHint = Label("", 11, FocusPalette.Ink);
 		keyHint.MaximumSize = new Size(700, 40);
 		promptRow.Controls.Add(keyHint);
@@ -141,7 +141,7 @@ public partial class Studio : Form {
 		focusRecovery.Font = new Font("Nirmala UI", 10);
 		promptRow.Controls.Add(focusRecovery);
 		focusStats = new FlowLayoutPanel { Name = "focus-live-stats", Width = 1100, Height = 35, WrapContents = false, Margin = Padding.Empty };
-		colorStrip.Controls.Add(focusStats);
+		promptStatsStrip.Controls.Add(focusStats);
 		speed = Label("0 WPM", 10, FocusPalette.Ink); accuracy = Label("—", 10, FocusPalette.Ink); errors = Label("0", 10, FocusPalette.Ink); time = Label("0:00", 10, FocusPalette.Ink); feedback = Label("", 10, FocusPalette.Ink);
 		focusStats.Controls.AddRange(new Control[] { speed, accuracy, errors, time, feedback });
 
@@ -306,7 +306,7 @@ public partial class Studio : Form {
 		form.Start(0, new Lesson { id = "bengali-cluster-verification", number = 1, title = "Complete Bengali source clusters", text = "কা ক্ত কৌ", target = 25, accuracy = 95 }, false, 0);
 		// Pumps pending messages so the view is built and laid out before the checks read it.
 		System.Windows.Forms.Application.DoEvents();
-		FocusPassage passage = (FocusPassage)form.passage;
+		FocusPassage passage = form.passage;
 		// Selects one character at a time and compares its text and background colour, so every
 		// code unit of a cluster must match.
 		Action<int, int, Color, Color, string> colour = delegate(int start, int length, Color ink, Color fill, string message) {

@@ -170,15 +170,15 @@ public partial class Studio : Form {
             if (resettingTutorial || input.Composing || input.PendingPrefix) return;
             // Normalize (form C) makes composed and decomposed Bengali forms compare equal to the
             // expected strings.
-            string current = input.Text.Normalize();
+            string typed = input.Text.Normalize();
             // At step 2, any extra text other than the expected letter counts as the error. With
             // English, "j x" is 3 long, longer than "j ", and differs from "j j", so it moves to
             // step 3.
-            if (tutorialStep == 0 && current == tutorialLetter) { tutorialStep = 1; source.ForeColor = mint; instruction.Text = LX("২. এবার Space চাপো।", "2. Now press Space."); }
-            else if (tutorialStep == 1 && current == tutorialBaseline) { tutorialStep = 2; instruction.Text = LX("৩. এবার J ছাড়া অন্য কোনো অক্ষরের কী চাপো—ভুলের সংকেত দেখো।", "3. Press a letter key other than J to see an error."); }
-            else if (tutorialStep == 2 && current.Length > tutorialBaseline.Length && current != tutorialBaseline + tutorialLetter) { tutorialStep = 3; source.ForeColor = red; error.Play(); instruction.Text = LX("৪. Backspace দিয়ে ভুল অক্ষরটি সরাও।", "4. Remove the wrong character with Backspace."); }
-            else if (tutorialStep == 3 && current == tutorialBaseline) { tutorialStep = 4; source.ForeColor = mint; instruction.Text = LX("✓ ঠিক হয়েছে। সঠিক অংশ সবুজ, ভুল অংশ লাল; Backspace দিয়ে সংশোধন করা যায়।", "✓ Correct. Green means correct, red means an error. Backspace lets you correct it."); input.ReadOnly = true; }
-            else if (tutorialStep < 2 && current.Length > tutorialBaseline.Length) { resettingTutorial = true; input.Text = ""; resettingTutorial = false; tutorialStep = 0; instruction.Text = LX("আবার J দিয়ে শুরু করো।", "Start again with J."); }
+            if (tutorialStep == 0 && typed == tutorialLetter) { tutorialStep = 1; source.ForeColor = mint; instruction.Text = LX("২. এবার Space চাপো।", "2. Now press Space."); }
+            else if (tutorialStep == 1 && typed == tutorialBaseline) { tutorialStep = 2; instruction.Text = LX("৩. এবার J ছাড়া অন্য কোনো অক্ষরের কী চাপো—ভুলের সংকেত দেখো।", "3. Press a letter key other than J to see an error."); }
+            else if (tutorialStep == 2 && typed.Length > tutorialBaseline.Length && typed != tutorialBaseline + tutorialLetter) { tutorialStep = 3; source.ForeColor = red; error.Play(); instruction.Text = LX("৪. Backspace দিয়ে ভুল অক্ষরটি সরাও।", "4. Remove the wrong character with Backspace."); }
+            else if (tutorialStep == 3 && typed == tutorialBaseline) { tutorialStep = 4; source.ForeColor = mint; instruction.Text = LX("✓ ঠিক হয়েছে। সঠিক অংশ সবুজ, ভুল অংশ লাল; Backspace দিয়ে সংশোধন করা যায়।", "✓ Correct. Green means correct, red means an error. Backspace lets you correct it."); input.ReadOnly = true; }
+            else if (tutorialStep < 2 && typed.Length > tutorialBaseline.Length) { resettingTutorial = true; input.Text = ""; resettingTutorial = false; tutorialStep = 0; instruction.Text = LX("আবার J দিয়ে শুরু করো।", "Start again with J."); }
         };
         panel.Controls.Add(Primary(LX("এবার নিজের প্রথম লেসন →", "Start your first lesson →"), delegate { ContinueCourse(mode); }, 360));
         panel.Controls.Add(Button(LX("ফিরে যাও", "Back"), LearningIntroduction, 180));

@@ -220,7 +220,7 @@ public partial class Studio : Form {
     /// Only full tests measured as "grapheme-v1" pass this filter, so scores taken with another
     /// measurement are not mixed in.
     /// </summary>
-    private static bool IsGraphemeTest(PracticeSession s) { return s.kind == "test" && s.scope != "drill" && PracticeStore.Measurement(s) == "grapheme-v1"; }
+    private static bool IsGraphemeTest(PracticeSession s) { return s.kind == "test" && s.scope != "drill" && PracticeStore.Measurement(s) == TypingAssessment.Version; }
     private static int SessionWpm(PracticeSession s) { return s.wpm; }
     private static int WeakKeyCount(KeyValuePair<string, int> x) { return x.Value; }
     private static string WeakKeyLegend(KeyValuePair<string, int> x) { return BengaliKeys.Legend(x.Key); }
@@ -347,12 +347,11 @@ public partial class Studio : Form {
                 return System.Threading.Tasks.Task.FromResult(Reply(new { requestId = request, authorizeUrl = (UnsafeAuthorize ? "https://untrusted.example" : NativeCloudSync.Origin) + "/desktop-connect?request=" + request, code = "ABCD-1234", expiresAt = NativeCloudSync.UnixNow() + 600, pollInterval = 3 }));
             }
             if (path == "/api/desktop/auth/poll") {
-                // The local dictionary named poll hides the counter field, which is why the
-                // counter is written as this.poll. The verifier is hashed with SHA-256,
-                // base64url-encoded without padding and compared with the stored challenge.
-                var poll = json.Deserialize<Dictionary<string, object>>(body);
+                // The verifier is hashed with SHA-256, base64url-encoded without padding and compared
+                // with the stored challenge.
+                var pollRequest = json.Deserialize<Dictionary<string, object>>(body);
                 string projected;
-                using (var sha = SHA256.Create()) projected = Convert.ToBase64String(sha.ComputeHash(Encoding.ASCII.GetBytes(Convert.ToString(poll["verifier"])))).TrimEnd('=').Replace('+', '-').Replace('/', '_');
+                using (var sha = SHA256.Create()) projected = Convert.ToBase64String(sha.ComputeHash(Encoding.ASCII.GetBytes(Convert.ToString(pollRequest["verifier"])))).TrimEnd('=').Replace('+', '-').Replace('/', '_');
                 CloudAssert(projected == Challenge, "Native poll proof does not match start PKCE");
                 if (this.poll++ == 0) return System.Threading.Tasks.Task.FromResult(Reply(new { status = "pending" }, 202));
                 return System.Threading.Tasks.Task.FromResult(Reply(new CloudLink { token = Token, email = Email, accountKey = Key, expiresAt = NativeCloudSync.UnixNow() + 3600 }));

@@ -54,8 +54,8 @@ public partial class Studio : Form {
       // GetFirstCharIndexFromLine returns -1 when there is no second line, which skips the check;
       // otherwise the two lines must be at least Font.Height - 4 pixels apart, proving the shown
       // font matches the Font property.
-      int firstVisible = form.passage.GetFirstCharIndexFromLine(1);
-      if (firstVisible >= 0 && form.passage.GetPositionFromCharIndex(firstVisible).Y - form.passage.GetPositionFromCharIndex(0).Y < form.passage.Font.Height - 4) throw new Exception("Reading model font differs from displayed font");
+      int secondLineStart = form.passage.GetFirstCharIndexFromLine(1);
+      if (secondLineStart >= 0 && form.passage.GetPositionFromCharIndex(secondLineStart).Y - form.passage.GetPositionFromCharIndex(0).Y < form.passage.Font.Height - 4) throw new Exception("Reading model font differs from displayed font");
       if (form.passage.Font.Size < 24 || form.passage.Font.Bold) throw new Exception("Font size");
       if (form.keyboard.Height < 140 || form.keyboard.Width < form.content.ClientSize.Width - 50) throw new Exception("Keyboard size");
       // The reading box may hold three lines of the font plus 10 pixels of slack.

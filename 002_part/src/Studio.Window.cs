@@ -60,7 +60,7 @@ public partial class Studio : Form {
   navigationButton("বাংলা Unicode",()=>{mode="unicode";Library();},135);
   navigationButton("বেলুন গেম",()=>Game(0),115);
   navigationButton("টাইপিংয়ের অনুপ্রেরণা",()=>Motivation(),205);
-  navigationButton("ওয়েবসাইট",()=>{try{string site="https://focus-typing.example/";OpenExternal(site);}catch(Exception x){MessageBox.Show(x.Message);}},110);
+  navigationButton("ওয়েবসাইট",()=>{try{OpenExternal("https://focus-typing.example/");}catch(Exception x){MessageBox.Show(x.Message);}},110);
   // The Fill-docked strip is added before the Left-docked brand panel, so the strip takes only the
   // width the brand leaves; content and header follow the same pattern.
   header.Controls.Add(navigation);header.Controls.Add(brand);
@@ -188,7 +188,7 @@ public partial class Studio : Form {
   RefreshShared();
   FlowLayoutPanel s=Stack();
   using(new PageLayoutScope(content,s)) {
-  s.BackColor=Color.FromArgb(240,248,239);content.BackColor=s.BackColor;
+  s.BackColor=bg;content.BackColor=s.BackColor;
   Lesson[] c=courses[mode];
   int count=c.Count(l=>results.ContainsKey(l.id)&&results[l.id].passed);
   int w=Math.Max(650,content.ClientSize.Width-80);
@@ -197,9 +197,9 @@ public partial class Studio : Form {
   s.Controls.Add(Label("প্রতি পাঁচটি লেসনের পরে একটি ঐচ্ছিক অক্ষরের গেম।",11,muted));
   // Slot 0 points at the first banner, because index 0 of s holds the catalog row. Later slots are
   // filled by the loop; a slot left null makes its rail button do nothing.
-  Control[] chapters=new Control[6]; chapters[0]=s.Controls[1];
+  Control[] chapters=new Control[WorldArt.Names.Length]; chapters[0]=s.Controls[1];
   FlowLayoutPanel rail=new FlowLayoutPanel(){Width=w,Height=86,WrapContents=true,BackColor=s.BackColor};
-  for(int r=0;r<6;r++) { int chapter=r; rail.Controls.Add(Button((r+1)+". "+WorldArt.Names[r],()=>{if(chapters[chapter]!=null)content.ScrollControlIntoView(chapters[chapter]);},175)); }
+  for(int r=0;r<WorldArt.Names.Length;r++) { int chapter=r; rail.Controls.Add(Button((r+1)+". "+WorldArt.Names[r],()=>{if(chapters[chapter]!=null)content.ScrollControlIntoView(chapters[chapter]);},175)); }
   s.Controls.Add(rail);
   // Rows hold five lessons each, rounded up: 600 lessons make 120 rows. A banner is added every 20
   // rows, so row 20 heads lessons 101–200, and row/20 stays within 0–5 for six chapters.
@@ -339,7 +339,7 @@ public partial class Studio : Form {
    to=cell.Start+cell.Length;
   }
   mark();
-  FocusPassage focus=passage as FocusPassage;if(focus!=null)focus.SetTypedValue(val);
+  if(passage!=null)passage.SetTypedValue(val);
   ReadingViewport.Follow(passage,n);
   // The caret is left after the last compared character, n.
   passage.Select(n,0);passage.Invalidate();

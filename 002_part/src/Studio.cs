@@ -32,7 +32,7 @@ public partial class Studio : Form {
     internal static string UserDataDirectory { get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), IsPublicRelease ? "TypovelleFree" : "TypeMasterBD", "Data"); } }
     const string FocusedDrillId = "focused-drill";
     const string PrivatePracticeId = "custom-text";
-    Result previousBest; Color bg=Color.FromArgb(240,248,239), surface=Color.White, purple=Color.FromArgb(35,112,100), mint=Color.FromArgb(17,99,55), red=Color.FromArgb(176,24,37), ink=Color.FromArgb(23,43,54), muted=Color.FromArgb(53,70,81);
+    Result previousBest; Color bg=Color.FromArgb(240,248,239), surface=Color.White, teal=Color.FromArgb(35,112,100), mint=Color.FromArgb(17,99,55), red=Color.FromArgb(176,24,37), ink=Color.FromArgb(23,43,54), muted=Color.FromArgb(53,70,81);
     Dictionary<string, Lesson[]> courses;
     Dictionary<string, Result> results;
     JavaScriptSerializer json = new JavaScriptSerializer();

@@ -16,7 +16,7 @@ internal static class WorldArt
     public static readonly string[] Names = new string[] {
         "মেঘের পাঠশালা", "রোদেলা অভিযাত্রা", "তারার গ্রন্থাগার", "নদীর দ্বীপ", "মেঘের বাগান", "তুষারের মানমন্দির"
     };
-    private static Image[] images = new Image[6];
+    private static Image[] images = new Image[Files.Length];
     /// <summary>
     /// Indices are clamped to 0–5, so -1 gives the first scene and 9 the last. A missing file gives
     /// null and is looked up again on the next call.
