@@ -49,7 +49,7 @@ public partial class Studio : Form {
     Keyboard keyboard;
     Stopwatch watch = new Stopwatch();
     /// <summary>
-    /// A Windows Forms timer raises Tick on the UI thread, once per second here.
+    /// A Windows Forms timer raises Tick on the UI thread; the constructor sets it to 200 ms.
     /// </summary>
     Timer timer = new Timer { Interval = 1000 };
     Lesson current; Result completedAttempt; string recoveryNotice;
